@@ -1,0 +1,855 @@
+using System;
+using System.Drawing;
+using System.Runtime.CompilerServices;
+using System.Runtime.InteropServices;
+using System.Security;
+using System.Windows.Forms;
+using skuska;
+
+internal partial class Module1
+{
+    [DllImport("msvcr80d.dll", CallingConvention = CallingConvention.ThisCall, PreserveSig = true, SetLastError = true)]
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [SuppressUnmanagedCodeSecurity]
+    internal unsafe static extern void OrphanAll(std._Container_base12* p0);
+
+    [SuppressUnmanagedCodeSecurity]
+    [DllImport("MSVCR80D.dll", EntryPoint = "fabs", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    internal static extern double fabs(double p0);
+
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [DllImport("MSVCR80D.dll", EntryPoint = "exp", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
+    [SuppressUnmanagedCodeSecurity]
+    internal static extern double exp(double p0);
+
+    [SuppressUnmanagedCodeSecurity]
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [DllImport("MSVCR80D.dll", EntryPoint = "_hypot", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
+    internal static extern double _hypot(double p0, double p1);
+
+    [DllImport("MSVCR80D.dll", EntryPoint = "free", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
+    [SuppressUnmanagedCodeSecurity]
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    internal unsafe static extern void DeleteArray(void* p0);
+
+    [SuppressUnmanagedCodeSecurity]
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [DllImport("MSVCR80D.dll", EntryPoint = "roundf", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
+    internal static extern float roundf(float p0);
+
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [DllImport("MSVCR80D.dll", EntryPoint = "pow", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
+    [SuppressUnmanagedCodeSecurity]
+    internal static extern double pow(double p0, double p1);
+
+    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    [SuppressUnmanagedCodeSecurity]
+    internal unsafe static extern void* NewArray(uint p0);
+
+    internal static double hypot(double x, double y)
+    {
+        double result = Module1._hypot(x, y);
+        return result;
+    }
+
+    internal static double abs(double _X)
+    {
+        double result = Module1.fabs(_X);
+        return result;
+    }
+
+    internal static double pow(double _X, int _Y)
+    {
+        double result = Module1.PowInt(_X, _Y);
+        return result;
+    }
+
+    internal static float round(float _X)
+    {
+        float result = Module1.roundf(_X);
+        return result;
+    }
+
+    internal static byte InitialByteMin()
+    {
+        byte result = 0;
+        return result;
+    }
+
+    internal static short InitialShortMin()
+    {
+        short result = 0;
+        return result;
+    }
+
+    internal static double LoG_function(double x, double y, double sigma)
+    {
+        // Negative normalised Laplacian of Gaussian, -(1/(pi*s^4))*(1 -
+        // r^2/(2s^2))*exp(-r^2/(2s^2)). At the origin with sigma=1 this is -1/pi, about -0.318,
+        // and the sign flips at r^2 = 2*sigma^2.
+        double result = -(1.0 / (3.141592653589793 * Module1.pow(sigma, 4))) * (1.0 - (Module1.pow(x, 2) + Module1.pow(y, 2)) / (2.0 * Module1.pow(sigma, 2))) * Module1.exp(-(Module1.pow(x, 2) + Module1.pow(y, 2)) / (2.0 * Module1.pow(sigma, 2)));
+        return result;
+    }
+
+    internal static double Gaussian_der_x(double x, double y, double sigma)
+    {
+        // x-derivative of the 2D Gaussian, -x*exp(-r^2/(2s^2))/(2*pi*s^2). The function is odd in
+        // x, so integrating it over a cell that is symmetric about x=0 gives zero.
+        double result = -(x * Module1.exp(-(Module1.pow(x, 2) + Module1.pow(y, 2)) / (2.0 * Module1.pow(sigma, 2)))) / (6.283185307179586 * Module1.pow(sigma, 2));
+        return result;
+    }
+
+    internal static double Gaussian_der_y(double x, double y, double sigma)
+    {
+        // y-derivative of the 2D Gaussian. It is odd in y, the mirror of Gaussian_der_x.
+        double result = -(y * Module1.exp(-(Module1.pow(x, 2) + Module1.pow(y, 2)) / (2.0 * Module1.pow(sigma, 2)))) / (6.283185307179586 * Module1.pow(sigma, 2));
+        return result;
+    }
+
+    internal unsafe static double* AllocateDoubles(int n)
+    {
+        // Holds 2n+1 doubles, one for each Simpson abscissa. Counts above 536870911 would overflow
+        // count*8, so the size is saturated to uint.MaxValue and the request fails rather than
+        // wrapping to a small block.
+        uint count = (uint)(n * 2 + 1);
+        uint size;
+        if (count <= 536870911u)
+        {
+            size = count * 8u;
+        }
+        else
+        {
+            size = uint.MaxValue;
+        }
+        return (double*)Module1.NewArray(size);
+    }
+
+    internal unsafe static double Simpsons_rule_for_LoG(double a, double b, double c, double d, int n, double sigma)
+    {
+        // Requires n >= 1. With n = 0, h divides by zero and only the four corner terms remain,
+        // each scaled by a NaN or infinite h*h.
+        double h = (b - a) / (double)(2 * n);
+        double* x_array = Module1.AllocateDoubles(n);
+        double* y_array = Module1.AllocateDoubles(n);
+        double integral = 0.0;
+        double sum5 = 0.0;
+        double sum4 = 0.0;
+        double sum3 = 0.0;
+        double sum2n_2 = 0.0;
+        double sum2n_1 = 0.0;
+        double sumY_4 = 0.0;
+        double sumY_3 = 0.0;
+        double sumY_2 = 0.0;
+        double sumY_2n_2 = 0.0;
+        double sumY_2n_1 = 0.0;
+        double sum_inside_all_4 = 0.0;
+        double sum_inside_all_3 = 0.0;
+        // Builds 2n+1 evenly spaced abscissas per axis. The same step h is used for y, so the y
+        // range must be as long as the x range (d - c = b - a). Otherwise d is not the last y
+        // point and the edge sums mix two grids.
+        for (int i = 0; i <= 2 * n; i++)
+        {
+            x_array[i] = a + (double)i * h;
+            y_array[i] = c + (double)i * h;
+        }
+        for (int j = 1; j <= n; j++)
+        {
+            sum5 += Module1.LoG_function(a, y_array[2 * j - 1], sigma);
+        }
+        for (int k = 1; k <= n - 1; k++)
+        {
+            sum4 += Module1.LoG_function(a, y_array[2 * k], sigma);
+        }
+        for (int l = 1; l <= n; l++)
+        {
+            sum3 += Module1.LoG_function(b, y_array[2 * l - 1], sigma);
+        }
+        for (int m = 1; m <= n - 1; m++)
+        {
+            sum2n_2 += Module1.LoG_function(b, y_array[2 * m], sigma);
+        }
+        for (int num = 1; num <= n; num++)
+        {
+            sum2n_1 += Module1.LoG_function(x_array[2 * num - 1], c, sigma);
+        }
+        for (int num2 = 1; num2 <= n; num2++)
+        {
+            sumY_4 += Module1.LoG_function(x_array[2 * num2 - 1], d, sigma);
+        }
+        for (int num3 = 1; num3 <= n - 1; num3++)
+        {
+            sumY_3 += Module1.LoG_function(x_array[2 * num3], c, sigma);
+        }
+        for (int num4 = 1; num4 <= n - 1; num4++)
+        {
+            sumY_2 += Module1.LoG_function(x_array[2 * num4], d, sigma);
+        }
+        for (int num5 = 1; num5 <= n; num5++)
+        {
+            for (int num6 = 1; num6 <= n; num6++)
+            {
+                sumY_2n_2 += Module1.LoG_function(x_array[2 * num6 - 1], y_array[2 * num5 - 1], sigma);
+            }
+        }
+        for (int num7 = 1; num7 <= n - 1; num7++)
+        {
+            for (int num8 = 1; num8 <= n; num8++)
+            {
+                sumY_2n_1 += Module1.LoG_function(x_array[2 * num8 - 1], y_array[2 * num7], sigma);
+            }
+        }
+        for (int num9 = 1; num9 <= n; num9++)
+        {
+            for (int num10 = 1; num10 <= n - 1; num10++)
+            {
+                sum_inside_all_4 += Module1.LoG_function(x_array[2 * num10], y_array[2 * num9 - 1], sigma);
+            }
+        }
+        for (int num11 = 1; num11 <= n - 1; num11++)
+        {
+            for (int num12 = 1; num12 <= n - 1; num12++)
+            {
+                sum_inside_all_3 += Module1.LoG_function(x_array[2 * num12], y_array[2 * num11], sigma);
+            }
+        }
+        // Composite 2D Simpson weights are products of the 1D weights 1,4,2,...,4,1: corners get
+        // 1, odd edge points 4, even edge points 2, odd-odd interior 16, mixed 8, even-even 4, all
+        // scaled by h*h/9. Example: n=1 on [-1,1]^2 gives h=1 and weights 1,4,1 / 4,16,4 / 1,4,1
+        // divided by 9.
+        integral = h * h / 9.0 * (Module1.LoG_function(a, c, sigma) + Module1.LoG_function(a, d, sigma) + Module1.LoG_function(b, c, sigma) + Module1.LoG_function(b, d, sigma) + 4.0 * sum5 + 2.0 * sum4 + 4.0 * sum3 + 2.0 * sum2n_2 + 4.0 * sum2n_1 + 4.0 * sumY_4 + 2.0 * sumY_3 + 2.0 * sumY_2 + 16.0 * sumY_2n_2 + 8.0 * sumY_2n_1 + 8.0 * sum_inside_all_4 + 4.0 * sum_inside_all_3);
+        double result = integral;
+        return result;
+    }
+
+    internal unsafe static double Simpsons_rule_for_der_x_Gaussian(double a, double b, double c, double d, int n, double sigma)
+    {
+        double h = (b - a) / (double)(2 * n);
+        double* x_array = Module1.AllocateDoubles(n);
+        double* y_array = Module1.AllocateDoubles(n);
+        double integral = 0.0;
+        double sum5 = 0.0;
+        double sum4 = 0.0;
+        double sum3 = 0.0;
+        double sum2n_2 = 0.0;
+        double sum2n_1 = 0.0;
+        double sumY_4 = 0.0;
+        double sumY_3 = 0.0;
+        double sumY_2 = 0.0;
+        double sumY_2n_2 = 0.0;
+        double sumY_2n_1 = 0.0;
+        double sum_inside_all_4 = 0.0;
+        double sum_inside_all_3 = 0.0;
+        for (int i = 0; i <= 2 * n; i++)
+        {
+            x_array[i] = a + (double)i * h;
+            y_array[i] = c + (double)i * h;
+        }
+        for (int j = 1; j <= n; j++)
+        {
+            sum5 += Module1.Gaussian_der_x(a, y_array[2 * j - 1], sigma);
+        }
+        for (int k = 1; k <= n - 1; k++)
+        {
+            sum4 += Module1.Gaussian_der_x(a, y_array[2 * k], sigma);
+        }
+        for (int l = 1; l <= n; l++)
+        {
+            sum3 += Module1.Gaussian_der_x(b, y_array[2 * l - 1], sigma);
+        }
+        for (int m = 1; m <= n - 1; m++)
+        {
+            sum2n_2 += Module1.Gaussian_der_x(b, y_array[2 * m], sigma);
+        }
+        for (int num = 1; num <= n; num++)
+        {
+            sum2n_1 += Module1.Gaussian_der_x(x_array[2 * num - 1], c, sigma);
+        }
+        for (int num2 = 1; num2 <= n; num2++)
+        {
+            sumY_4 += Module1.Gaussian_der_x(x_array[2 * num2 - 1], d, sigma);
+        }
+        for (int num3 = 1; num3 <= n - 1; num3++)
+        {
+            sumY_3 += Module1.Gaussian_der_x(x_array[2 * num3], c, sigma);
+        }
+        for (int num4 = 1; num4 <= n - 1; num4++)
+        {
+            sumY_2 += Module1.Gaussian_der_x(x_array[2 * num4], d, sigma);
+        }
+        for (int num5 = 1; num5 <= n; num5++)
+        {
+            for (int num6 = 1; num6 <= n; num6++)
+            {
+                sumY_2n_2 += Module1.Gaussian_der_x(x_array[2 * num6 - 1], y_array[2 * num5 - 1], sigma);
+            }
+        }
+        for (int num7 = 1; num7 <= n - 1; num7++)
+        {
+            for (int num8 = 1; num8 <= n; num8++)
+            {
+                sumY_2n_1 += Module1.Gaussian_der_x(x_array[2 * num8 - 1], y_array[2 * num7], sigma);
+            }
+        }
+        for (int num9 = 1; num9 <= n; num9++)
+        {
+            for (int num10 = 1; num10 <= n - 1; num10++)
+            {
+                sum_inside_all_4 += Module1.Gaussian_der_x(x_array[2 * num10], y_array[2 * num9 - 1], sigma);
+            }
+        }
+        for (int num11 = 1; num11 <= n - 1; num11++)
+        {
+            for (int num12 = 1; num12 <= n - 1; num12++)
+            {
+                sum_inside_all_3 += Module1.Gaussian_der_x(x_array[2 * num12], y_array[2 * num11], sigma);
+            }
+        }
+        integral = h * h / 9.0 * (Module1.Gaussian_der_x(a, c, sigma) + Module1.Gaussian_der_x(a, d, sigma) + Module1.Gaussian_der_x(b, c, sigma) + Module1.Gaussian_der_x(b, d, sigma) + 4.0 * sum5 + 2.0 * sum4 + 4.0 * sum3 + 2.0 * sum2n_2 + 4.0 * sum2n_1 + 4.0 * sumY_4 + 2.0 * sumY_3 + 2.0 * sumY_2 + 16.0 * sumY_2n_2 + 8.0 * sumY_2n_1 + 8.0 * sum_inside_all_4 + 4.0 * sum_inside_all_3);
+        double result = integral;
+        return result;
+    }
+
+    internal unsafe static double Simpsons_rule_for_der_y_Gaussian(double a, double b, double c, double d, int n, double sigma)
+    {
+        double h = (b - a) / (double)(2 * n);
+        double* x_array = Module1.AllocateDoubles(n);
+        double* y_array = Module1.AllocateDoubles(n);
+        double integral = 0.0;
+        double sum5 = 0.0;
+        double sum4 = 0.0;
+        double sum3 = 0.0;
+        double sum2n_2 = 0.0;
+        double sum2n_1 = 0.0;
+        double sumY_4 = 0.0;
+        double sumY_3 = 0.0;
+        double sumY_2 = 0.0;
+        double sumY_2n_2 = 0.0;
+        double sumY_2n_1 = 0.0;
+        double sum_inside_all_4 = 0.0;
+        double sum_inside_all_3 = 0.0;
+        for (int i = 0; i <= 2 * n; i++)
+        {
+            x_array[i] = a + (double)i * h;
+            y_array[i] = c + (double)i * h;
+        }
+        for (int j = 1; j <= n; j++)
+        {
+            sum5 += Module1.Gaussian_der_y(a, y_array[2 * j - 1], sigma);
+        }
+        for (int k = 1; k <= n - 1; k++)
+        {
+            sum4 += Module1.Gaussian_der_y(a, y_array[2 * k], sigma);
+        }
+        for (int l = 1; l <= n; l++)
+        {
+            sum3 += Module1.Gaussian_der_y(b, y_array[2 * l - 1], sigma);
+        }
+        for (int m = 1; m <= n - 1; m++)
+        {
+            sum2n_2 += Module1.Gaussian_der_y(b, y_array[2 * m], sigma);
+        }
+        for (int num = 1; num <= n; num++)
+        {
+            sum2n_1 += Module1.Gaussian_der_y(x_array[2 * num - 1], c, sigma);
+        }
+        for (int num2 = 1; num2 <= n; num2++)
+        {
+            sumY_4 += Module1.Gaussian_der_y(x_array[2 * num2 - 1], d, sigma);
+        }
+        for (int num3 = 1; num3 <= n - 1; num3++)
+        {
+            sumY_3 += Module1.Gaussian_der_y(x_array[2 * num3], c, sigma);
+        }
+        for (int num4 = 1; num4 <= n - 1; num4++)
+        {
+            sumY_2 += Module1.Gaussian_der_y(x_array[2 * num4], d, sigma);
+        }
+        for (int num5 = 1; num5 <= n; num5++)
+        {
+            for (int num6 = 1; num6 <= n; num6++)
+            {
+                sumY_2n_2 += Module1.Gaussian_der_y(x_array[2 * num6 - 1], y_array[2 * num5 - 1], sigma);
+            }
+        }
+        for (int num7 = 1; num7 <= n - 1; num7++)
+        {
+            for (int num8 = 1; num8 <= n; num8++)
+            {
+                sumY_2n_1 += Module1.Gaussian_der_y(x_array[2 * num8 - 1], y_array[2 * num7], sigma);
+            }
+        }
+        for (int num9 = 1; num9 <= n; num9++)
+        {
+            for (int num10 = 1; num10 <= n - 1; num10++)
+            {
+                sum_inside_all_4 += Module1.Gaussian_der_y(x_array[2 * num10], y_array[2 * num9 - 1], sigma);
+            }
+        }
+        for (int num11 = 1; num11 <= n - 1; num11++)
+        {
+            for (int num12 = 1; num12 <= n - 1; num12++)
+            {
+                sum_inside_all_3 += Module1.Gaussian_der_y(x_array[2 * num12], y_array[2 * num11], sigma);
+            }
+        }
+        integral = h * h / 9.0 * (Module1.Gaussian_der_y(a, c, sigma) + Module1.Gaussian_der_y(a, d, sigma) + Module1.Gaussian_der_y(b, c, sigma) + Module1.Gaussian_der_y(b, d, sigma) + 4.0 * sum5 + 2.0 * sum4 + 4.0 * sum3 + 2.0 * sum2n_2 + 4.0 * sum2n_1 + 4.0 * sumY_4 + 2.0 * sumY_3 + 2.0 * sumY_2 + 16.0 * sumY_2n_2 + 8.0 * sumY_2n_1 + 8.0 * sum_inside_all_4 + 4.0 * sum_inside_all_3);
+        double result = integral;
+        return result;
+    }
+
+    internal unsafe static Node_for_static_link_map* InitNodeForStaticLinkMap(Node_for_static_link_map* node)
+    {
+        // Sets all eight 16-bit neighbour slots to -1, which marks them unset.
+        for (int i = 0; i < 8; i++)
+        {
+            *(short*)((IntPtr)node + i * 2) = -1;
+        }
+        return node;
+    }
+
+    internal unsafe static Node_for_grad_direction* InitNodeForGradDirection(Node_for_grad_direction* node)
+    {
+        // Sets all eight double slots to -1.0.
+        for (int i = 0; i < 8; i++)
+        {
+            *(double*)((IntPtr)node + i * 8) = -1.0;
+        }
+        return node;
+    }
+
+    internal unsafe static void SetRGBcolor(RGBcolor* color, int R, int G, int B)
+    {
+        *(sbyte*)color = (sbyte)R;
+        *(sbyte*)((IntPtr)color + 1) = (sbyte)G;
+        *(sbyte*)((IntPtr)color + 2) = (sbyte)B;
+    }
+
+    internal unsafe static Edge* InitEdge(Edge* edge)
+    {
+        *(int*)edge = -1;
+        *(short*)((IntPtr)edge + 4) = 0;
+        return edge;
+    }
+
+    internal unsafe static void FreeGraphBuffers(Graph* graph)
+    {
+        // Each buffer pointer is zeroed after it is freed, so a second call passes null to free,
+        // which does nothing.
+        Module1.DeleteArray(*(void**)((IntPtr)graph + 24));
+        *(int*)((IntPtr)graph + 24) = 0;
+        Module1.DeleteArray(*(void**)((IntPtr)graph + 76));
+        *(int*)((IntPtr)graph + 76) = 0;
+        Module1.DeleteArray(*(void**)((IntPtr)graph + 124));
+        *(int*)((IntPtr)graph + 124) = 0;
+        Module1.DeleteArray(*(void**)((IntPtr)graph + 132));
+        *(int*)((IntPtr)graph + 132) = 0;
+        Module1.DeleteArray(*(void**)((IntPtr)graph + 128));
+        *(int*)((IntPtr)graph + 128) = 0;
+    }
+
+    internal unsafe static short* PadImage(Graph* graph, int kernel_width, short* img)
+    {
+        // half is stored as a byte, so kernel widths above 511 wrap the border size.
+        byte half = (byte)(kernel_width / 2);
+        int width = *(int*)((IntPtr)graph + 28);
+        int height = *(int*)((IntPtr)graph + 32);
+        int paddedWidth = width + half * 2;
+        int paddedHeight = height + half * 2;
+        uint count = (uint)(paddedWidth * paddedHeight);
+        uint size;
+        // Saturates the byte count at uint.MaxValue when paddedWidth*paddedHeight*2 would overflow
+        // 32 bits, so the request fails instead of wrapping to a small size.
+        if (count <= 2147483647u)
+        {
+            size = count * 2u;
+        }
+        else
+        {
+            size = uint.MaxValue;
+        }
+        short* ptr = (short*)Module1.NewArray(size);
+        // Copies the image into the centre of a buffer with a border of kernel_width/2 pixels on
+        // each side. For example, width 10 and kernel 5 give half=2 and paddedWidth=14.
+        for (int i = half; i < height + half; i++)
+        {
+            for (int j = half; j < width + half; j++)
+            {
+                ptr[i * paddedWidth + j] = img[(i - half) * width + (j - half)];
+            }
+        }
+        // Mirrors rows across the top and bottom edges including the edge row itself, so k=1
+        // copies row half into row half-1. Only the inner columns are filled here, and the column
+        // pass below then fills the corners from these rows.
+        for (int k = 1; k <= half; k++)
+        {
+            for (int l = half; l < width + half; l++)
+            {
+                ptr[(half - k) * paddedWidth + l] = ptr[(half + k - 1) * paddedWidth + l];
+                ptr[(height + half + k - 1) * paddedWidth + l] = ptr[(height + half - k) * paddedWidth + l];
+            }
+        }
+        // Mirrors columns over the full padded height, so it must run after the row pass or the
+        // corner blocks would copy unset memory. This also requires half <= width and half <=
+        // height, or the source index leaves the image.
+        for (int m = 1; m <= half; m++)
+        {
+            for (int n = 0; n < paddedHeight; n++)
+            {
+                ptr[n * paddedWidth + (half - m)] = ptr[n * paddedWidth + (half + m - 1)];
+                ptr[n * paddedWidth + (width + half + m - 1)] = ptr[n * paddedWidth + (width + half - m)];
+            }
+        }
+        return ptr;
+    }
+
+    internal unsafe static byte* PadImage(Graph* graph, int kernel_width, byte* img)
+    {
+        byte half = (byte)(kernel_width / 2);
+        int width = *(int*)((IntPtr)graph + 28);
+        int height = *(int*)((IntPtr)graph + 32);
+        int paddedWidth = width + half * 2;
+        int paddedHeight = height + half * 2;
+        // One byte per pixel, so the element count is the byte count.
+        byte* ptr = (byte*)Module1.NewArray((uint)(paddedWidth * paddedHeight));
+        for (int i = half; i < height + half; i++)
+        {
+            for (int j = half; j < width + half; j++)
+            {
+                ptr[i * paddedWidth + j] = img[(i - half) * width + (j - half)];
+            }
+        }
+        for (int k = 1; k <= half; k++)
+        {
+            for (int l = half; l < width + half; l++)
+            {
+                ptr[(half - k) * paddedWidth + l] = ptr[(half + k - 1) * paddedWidth + l];
+                ptr[(height + half + k - 1) * paddedWidth + l] = ptr[(height + half - k) * paddedWidth + l];
+            }
+        }
+        for (int m = 1; m <= half; m++)
+        {
+            for (int n = 0; n < paddedHeight; n++)
+            {
+                ptr[n * paddedWidth + (half - m)] = ptr[n * paddedWidth + (half + m - 1)];
+                ptr[n * paddedWidth + (width + half + m - 1)] = ptr[n * paddedWidth + (width + half - m)];
+            }
+        }
+        return ptr;
+    }
+
+    internal unsafe static void DrawImage(Graph* graph, double* img, Bitmap bmp)
+    {
+        int low = 0;
+        int high = 255;
+        double max_img = 0.0;
+        double min_img = Module1.aak();
+        int width = *(int*)((IntPtr)graph + 28);
+        int height = *(int*)((IntPtr)graph + 32);
+        for (int num = 0; num < height; num++)
+        {
+            for (int num2 = 0; num2 < width; num2++)
+            {
+                if (img[num * width + num2] < min_img)
+                {
+                    min_img = img[num * width + num2];
+                }
+                if (img[num * width + num2] > max_img)
+                {
+                    max_img = img[num * width + num2];
+                }
+            }
+        }
+        for (int i = 0; i < height; i++)
+        {
+            for (int j = 0; j < width; j++)
+            {
+                // Linear stretch of [min,max] onto 0..255. max starts at 0 and min at aak(), so a
+                // range that lies entirely below 0 or above aak() is not tracked. A constant image
+                // makes max - min zero, which gives an infinite or NaN ratio.
+                int res = (int)((img[i * width + j] - min_img) * ((high - low) / (max_img - min_img)) + low);
+                Color colourRes = Color.FromArgb(res, res, res);
+                bmp.SetPixel(j, i, colourRes);
+            }
+        }
+    }
+
+    internal unsafe static void DrawImage(Graph* graph, byte* img, Bitmap bmp)
+    {
+        byte low = 0;
+        byte high = 255;
+        byte max_img = 0;
+        byte min_img = Module1.InitialByteMin();
+        int width = *(int*)((IntPtr)graph + 28);
+        int height = *(int*)((IntPtr)graph + 32);
+        for (int num = 0; num < height; num++)
+        {
+            for (int num2 = 0; num2 < width; num2++)
+            {
+                if (img[num * width + num2] < min_img)
+                {
+                    min_img = img[num * width + num2];
+                }
+                if (img[num * width + num2] > max_img)
+                {
+                    max_img = img[num * width + num2];
+                }
+            }
+        }
+        for (int i = 0; i < height; i++)
+        {
+            for (int j = 0; j < width; j++)
+            {
+                // (high-low)/(max-min) is integer division, so the scale factor is 1 unless the
+                // range is 255 or less, and a zero range throws DivideByZeroException. min starts
+                // at 0, so for bytes min always stays 0.
+                byte res = (byte)(((uint)img[i * width + j] - (uint)min_img) * (uint)((high - low) / (max_img - min_img)) + low);
+                Color colourRes = Color.FromArgb((int)res, (int)res, (int)res);
+                bmp.SetPixel(j, i, colourRes);
+            }
+        }
+    }
+
+    internal unsafe static void DrawImage(Graph* graph, short* img, Bitmap bmp)
+    {
+        short low = 0;
+        short high = 255;
+        short max_img = 0;
+        short min_img = Module1.InitialShortMin();
+        int width = *(int*)((IntPtr)graph + 28);
+        int height = *(int*)((IntPtr)graph + 32);
+        for (int num = 0; num < height; num++)
+        {
+            for (int num2 = 0; num2 < width; num2++)
+            {
+                if (img[num * width + num2] < min_img)
+                {
+                    min_img = img[num * width + num2];
+                }
+                if (img[num * width + num2] > max_img)
+                {
+                    max_img = img[num * width + num2];
+                }
+            }
+        }
+        for (int i = 0; i < height; i++)
+        {
+            for (int j = 0; j < width; j++)
+            {
+                // Integer division as in the byte overload, with the same zero-range exception.
+                // min starts at 0, so negative values do lower it, while max starts at 0 and
+                // misses values that are all negative. Results above 255 make Color.FromArgb
+                // throw.
+                short res = (short)((img[i * width + j] - min_img) * ((high - low) / (max_img - min_img)) + low);
+                Color colourRes = Color.FromArgb((int)res, (int)res, (int)res);
+                bmp.SetPixel(j, i, colourRes);
+            }
+        }
+    }
+
+    [return: MarshalAs(UnmanagedType.U1)]
+    internal unsafe static bool CompareNodes(Compare_nodes* comparer, Node* node1, Node* node2)
+    {
+        int num;
+        // Returns true when node1's double at offset 72 is larger. Used as a "greater" comparator,
+        // this orders a heap with the smallest value at the top, as a lowest-cost search needs.
+        if (*(double*)((IntPtr)node1 + 72) > *(double*)((IntPtr)node2 + 72))
+        {
+            num = 1;
+        }
+        else
+        {
+            num = 0;
+        }
+        bool result = num != 0;
+        return result;
+    }
+
+    internal unsafe static void ClearFirstVector(Intelligent_scissors* scissors)
+    {
+        Module1.VectorClear((std.ex*)((IntPtr)scissors + 4));
+    }
+
+    internal unsafe static void ClearSecondVector(Intelligent_scissors* scissors)
+    {
+        Module1.VectorClear((std.ex*)((IntPtr)scissors + 20));
+    }
+
+    internal unsafe static void ClearThirdVector(Intelligent_scissors* scissors)
+    {
+        Module1.VectorClear((std.ex*)((IntPtr)scissors + 36));
+    }
+
+    internal unsafe static double LinearWeight(Intelligent_scissors* scissors, double a, double b, double N, byte value)
+    {
+        // Falls linearly from 1 at value 0. For example N=256 and value 255 give 1 - 255/510 =
+        // 0.5. The parameters a and b do not enter the result.
+        double result = -((double)value / (2.0 * (N - 1.0))) + 1.0;
+        return result;
+    }
+
+    internal unsafe static void DrawHistogram(Intelligent_scissors* scissors, short* img, Bitmap bmp)
+    {
+        int height_of_probability_histogram = 100;
+        for (int intensityLevel = 0; intensityLevel < 256; intensityLevel++)
+        {
+            // Column height is the intensity count divided by (the short at 5872, set to 100 in
+            // SetDefaults, times the double at 88, 0.1 by default). It is drawn inside a
+            // 100-pixel-high strip with the baseline at row 99, so the bitmap must be at least 256
+            // x 100.
+            double prob = (double)(*(short*)((IntPtr)scissors + 4336 + intensityLevel * 2)) / ((double)(*(short*)((IntPtr)scissors + 5872)) * *(double*)((IntPtr)scissors + 88));
+            int height_of_column = (int)(prob * (double)height_of_probability_histogram);
+            // Heights above 100 would reach negative y, which SetPixel rejects.
+            for (int currHightColumnPixel = 0; currHightColumnPixel < height_of_column; currHightColumnPixel++)
+            {
+                Color colourRes = Color.FromArgb(200, 0, 100);
+                bmp.SetPixel(intensityLevel, height_of_probability_histogram - 1 - currHightColumnPixel, colourRes);
+            }
+        }
+    }
+
+    internal unsafe static void FreeScissorsBuffers(Intelligent_scissors* scissors)
+    {
+        // Each pointer is zeroed after free so that a repeated call only frees null.
+        Module1.DeleteArray(*(void**)((IntPtr)scissors + 220));
+        *(int*)((IntPtr)scissors + 220) = 0;
+        Module1.DeleteArray(*(void**)((IntPtr)scissors + 224));
+        *(int*)((IntPtr)scissors + 224) = 0;
+        Module1.DeleteArray(*(void**)((IntPtr)scissors + 228));
+        *(int*)((IntPtr)scissors + 228) = 0;
+        Module1.DeleteArray(*(void**)((IntPtr)scissors + 232));
+        *(int*)((IntPtr)scissors + 232) = 0;
+        Module1.DeleteArray(*(void**)((IntPtr)scissors + 236));
+        *(int*)((IntPtr)scissors + 236) = 0;
+    }
+
+    internal unsafe static void SetDefaults(Intelligent_scissors* scissors)
+    {
+        *(int*)((IntPtr)scissors + 192) = -1;
+        *(int*)((IntPtr)scissors + 196) = -1;
+        *(int*)((IntPtr)scissors + 200) = -1;
+        *(sbyte*)((IntPtr)scissors + 5877) = 0;
+        *(sbyte*)((IntPtr)scissors + 217) = 0;
+        *(int*)((IntPtr)scissors + 204) = -1;
+        *(sbyte*)((IntPtr)scissors + 208) = 0;
+        *(sbyte*)((IntPtr)scissors + 209) = 1;
+        *(sbyte*)((IntPtr)scissors + 213) = 6;
+        *(sbyte*)((IntPtr)scissors + 214) = 2;
+        *(sbyte*)((IntPtr)scissors + 215) = 32;
+        *(sbyte*)((IntPtr)scissors + 216) = 16;
+        *(short*)((IntPtr)scissors + 5872) = 100;
+        Module1.SetRGBcolor((RGBcolor*)((IntPtr)scissors + 5874), 255, 0, 0);
+        Module1.SetRGBcolor((RGBcolor*)((IntPtr)scissors + 5879), 0, 255, 0);
+        *(sbyte*)((IntPtr)scissors + 5878) = 0;
+        *(sbyte*)((IntPtr)scissors + 5882) = 2;
+        *(sbyte*)((IntPtr)scissors + 211) = 0;
+        *(sbyte*)((IntPtr)scissors + 212) = 2;
+        *(byte*)((IntPtr)scissors + 210) = *(byte*)((IntPtr)scissors + 213);
+        *(double*)((IntPtr)scissors + 64) = 0.3;
+        *(double*)((IntPtr)scissors + 72) = 0.3;
+        *(double*)((IntPtr)scissors + 80) = 0.1;
+        *(double*)((IntPtr)scissors + 88) = 0.1;
+        *(double*)((IntPtr)scissors + 96) = 0.1;
+        *(double*)((IntPtr)scissors + 104) = 0.1;
+        *(int*)((IntPtr)scissors + 112) = 1;
+        *(int*)((IntPtr)scissors + 116) = 1;
+        *(double*)((IntPtr)scissors + 144) = 0.3;
+        *(double*)((IntPtr)scissors + 152) = 0.6;
+        *(double*)((IntPtr)scissors + 160) = 1.0;
+        *(double*)((IntPtr)scissors + 120) = 0.3;
+        *(double*)((IntPtr)scissors + 128) = 0.6;
+        *(double*)((IntPtr)scissors + 136) = 1.0;
+        *(double*)((IntPtr)scissors + 168) = 1.0;
+        *(double*)((IntPtr)scissors + 176) = 0.3;
+        *(double*)((IntPtr)scissors + 184) = 0.5;
+    }
+
+    internal unsafe static void ResetSelection(Intelligent_scissors* scissors)
+    {
+        *(int*)((IntPtr)scissors + 192) = -1;
+        *(int*)((IntPtr)scissors + 196) = -1;
+        *(int*)((IntPtr)scissors + 200) = -1;
+        *(int*)((IntPtr)scissors + 204) = -1;
+        *(sbyte*)((IntPtr)scissors + 5877) = 0;
+        *(sbyte*)((IntPtr)scissors + 217) = 0;
+        *(sbyte*)((IntPtr)scissors + 218) = 0;
+    }
+
+    [STAThread]
+    internal static void Main(string[] args)
+    {
+        // Kept outside the try block so the finally clause can still dispose the form.
+        MyForm mainWindow = null;
+        Application.EnableVisualStyles();
+        Application.SetCompatibleTextRenderingDefault(false);
+        MyForm mainWindow2 = new MyForm();
+        bool completed = false;
+        try
+        {
+            mainWindow = mainWindow2;
+            Application.Run(mainWindow);
+            completed = true;
+        }
+        finally
+        {
+            // Disposes the form once if Run throws, before the exception propagates.
+            if (!completed)
+            {
+                ((IDisposable)mainWindow).Dispose();
+            }
+        }
+        ((IDisposable)mainWindow).Dispose();
+    }
+
+    internal unsafe static void VectorClear(std.ex* vector)
+    {
+        // Invalidates outstanding debug iterators before the elements go away.
+        Module1.OrphanAll((std._Container_base12*)vector);
+        // Destroys the elements between the begin and end pointers, then sets end to begin. The
+        // capacity is kept, so the storage stays allocated for reuse.
+        Module1.ail(vector, *(int*)((IntPtr)vector + 4), *(int*)((IntPtr)vector + 8));
+        *(int*)((IntPtr)vector + 8) = *(int*)((IntPtr)vector + 4);
+    }
+
+    /// <summary>
+    /// Binary exponentiation on |_Y|, with one reciprocal at the end for a negative exponent. For
+    /// example 2^-3 squares through 2 and 4, multiplies 2*4 = 8, then returns 0.125. Using uint
+    /// keeps -int.MinValue representable.
+    /// </summary>
+    internal static double PowInt(double _X, int _Y)
+    {
+        uint num;
+        if (_Y >= 0)
+        {
+            num = (uint)_Y;
+        }
+        else
+        {
+            num = (uint)(-_Y);
+        }
+        double result = 1.0;
+        for (;;)
+        {
+            if ((num & 1u) != 0u)
+            {
+                result *= _X;
+            }
+            num >>= 1;
+            if (num == 0u)
+            {
+                break;
+            }
+            _X *= _X;
+        }
+        double result2;
+        if (_Y >= 0)
+        {
+            result2 = result;
+        }
+        else
+        {
+            result2 = 1.0 / result;
+        }
+        return result2;
+    }
+}
