@@ -45,6 +45,7 @@ internal partial class Module1
 
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
+    [DllImport("MSVCR80D.dll", EntryPoint = "malloc", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
     internal unsafe static extern void* NewArray(uint p0);
 
     internal static double hypot(double x, double y)
@@ -436,16 +437,16 @@ internal partial class Module1
     {
         // Each buffer pointer is zeroed after it is freed, so a second call passes null to free,
         // which does nothing.
-        Module1.DeleteArray(*(void**)((IntPtr)graph + 24));
-        *(int*)((IntPtr)graph + 24) = 0;
+        Module1.DeleteArray(*(void**)((IntPtr)graph + 16));
+        *(long*)((IntPtr)graph + 16) = 0L;
         Module1.DeleteArray(*(void**)((IntPtr)graph + 76));
-        *(int*)((IntPtr)graph + 76) = 0;
+        *(long*)((IntPtr)graph + 76) = 0L;
         Module1.DeleteArray(*(void**)((IntPtr)graph + 124));
-        *(int*)((IntPtr)graph + 124) = 0;
+        *(long*)((IntPtr)graph + 124) = 0L;
         Module1.DeleteArray(*(void**)((IntPtr)graph + 132));
-        *(int*)((IntPtr)graph + 132) = 0;
-        Module1.DeleteArray(*(void**)((IntPtr)graph + 128));
-        *(int*)((IntPtr)graph + 128) = 0;
+        *(long*)((IntPtr)graph + 132) = 0L;
+        Module1.DeleteArray(*(void**)((IntPtr)graph + 140));
+        *(long*)((IntPtr)graph + 140) = 0L;
     }
 
     internal unsafe static short* PadImage(Graph* graph, int kernel_width, short* img)
@@ -672,12 +673,12 @@ internal partial class Module1
 
     internal unsafe static void ClearSecondVector(Intelligent_scissors* scissors)
     {
-        Module1.VectorClear((std.ex*)((IntPtr)scissors + 20));
+        Module1.VectorClear((std.ex*)((IntPtr)scissors + 264));
     }
 
     internal unsafe static void ClearThirdVector(Intelligent_scissors* scissors)
     {
-        Module1.VectorClear((std.ex*)((IntPtr)scissors + 36));
+        Module1.VectorClear((std.ex*)((IntPtr)scissors + 296));
     }
 
     internal unsafe static double LinearWeight(Intelligent_scissors* scissors, double a, double b, double N, byte value)
@@ -712,15 +713,15 @@ internal partial class Module1
     {
         // Each pointer is zeroed after free so that a repeated call only frees null.
         Module1.DeleteArray(*(void**)((IntPtr)scissors + 220));
-        *(int*)((IntPtr)scissors + 220) = 0;
-        Module1.DeleteArray(*(void**)((IntPtr)scissors + 224));
-        *(int*)((IntPtr)scissors + 224) = 0;
+        *(long*)((IntPtr)scissors + 220) = 0L;
+        Module1.DeleteArray(*(void**)((IntPtr)scissors + 244));
+        *(long*)((IntPtr)scissors + 244) = 0L;
         Module1.DeleteArray(*(void**)((IntPtr)scissors + 228));
-        *(int*)((IntPtr)scissors + 228) = 0;
-        Module1.DeleteArray(*(void**)((IntPtr)scissors + 232));
-        *(int*)((IntPtr)scissors + 232) = 0;
+        *(long*)((IntPtr)scissors + 228) = 0L;
+        Module1.DeleteArray(*(void**)((IntPtr)scissors + 252));
+        *(long*)((IntPtr)scissors + 252) = 0L;
         Module1.DeleteArray(*(void**)((IntPtr)scissors + 236));
-        *(int*)((IntPtr)scissors + 236) = 0;
+        *(long*)((IntPtr)scissors + 236) = 0L;
     }
 
     internal unsafe static void SetDefaults(Intelligent_scissors* scissors)
@@ -807,8 +808,8 @@ internal partial class Module1
         Module1.OrphanAll((std._Container_base12*)vector);
         // Destroys the elements between the begin and end pointers, then sets end to begin. The
         // capacity is kept, so the storage stays allocated for reuse.
-        Module1.ail(vector, *(int*)((IntPtr)vector + 4), *(int*)((IntPtr)vector + 8));
-        *(int*)((IntPtr)vector + 8) = *(int*)((IntPtr)vector + 4);
+        Module1.ail(vector, *(long*)((IntPtr)vector + 8), *(long*)((IntPtr)vector + 16));
+        *(long*)((IntPtr)vector + 16) = *(long*)((IntPtr)vector + 8);
     }
 
     /// <summary>
