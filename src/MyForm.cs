@@ -119,6 +119,7 @@ namespace skuska
                 Module1.ClearSecondVector(scissors);
                 Module1.ClearThirdVector(scissors);
                 Module1.LoadImage(graph, bmp);
+                Module1.ComputeFeatures(graph, scissors);
             }
             ShowView();
         }
@@ -130,7 +131,18 @@ namespace skuska
                 return;
             }
             Bitmap bmp = new Bitmap(*(int*)((IntPtr)graph + 28), *(int*)((IntPtr)graph + 32));
-            Module1.DrawImage(graph, *(byte**)((IntPtr)graph + 16), bmp);
+            switch (comboBox1.SelectedIndex)
+            {
+                case 0:
+                    Module1.DrawImage(graph, *(byte**)((IntPtr)graph + 16), bmp);
+                    break;
+                case 1:
+                    Module1.DrawImage(graph, *(short**)((IntPtr)scissors + 220), bmp);
+                    break;
+                default:
+                    Module1.DrawImage(graph, *(double**)((IntPtr)scissors + 252), bmp);
+                    break;
+            }
             if (pictureBox1.Image != null)
             {
                 pictureBox1.Image.Dispose();

@@ -25,6 +25,73 @@ public unsafe class OpenTests
     }
 }
 
+public unsafe class FeatureTests
+{
+    [Fact]
+    public void OpenFindsTheEdgesOfAStep()
+    {
+        using (MyForm form = Drive.Open(20, 12, (x, y) => x < 10 ? 0 : 200))
+        {
+            byte* scissors = (byte*)form.scissors;
+            byte* fZ = *(byte**)(scissors + 236);
+            double* magnitude = *(double**)(scissors + 252);
+            Drive.Field<ComboBox>(form, "comboBox1").SelectedIndex = 2;
+            Bitmap shown = (Bitmap)Drive.Field<PictureBox>(form, "pictureBox1").Image;
+            for (int y = 0; y < 12; y++)
+            {
+                int strongest = 0;
+                for (int x = 0; x < 20; x++)
+                {
+                    Assert.True(fZ[y * 20 + x] == 1 || x == 9 || x == 10);
+                    Assert.True(fZ[y * 20 + x] == 1 || x > 4 && x < 15);
+                    strongest = magnitude[y * 20 + x] > magnitude[y * 20 + strongest] ? x : strongest;
+                }
+                Assert.InRange(strongest, 9, 10);
+                Assert.Equal(Color.FromArgb(255, 255, 255), shown.GetPixel(strongest, y));
+                Assert.Equal(0, fZ[y * 20 + 9] * fZ[y * 20 + 10]);
+            }
+        }
+    }
+
+    [Fact]
+    public void SimpsonRulesWeightTheGridAndCancelOddFunctions()
+    {
+        double[] weights = { 1, 4, 1, 4, 16, 4, 1, 4, 1 };
+        double expected = 0.0;
+        for (int i = 0; i < 9; i++)
+        {
+            expected += weights[i] * Module1.LoG_function(i % 3 - 1, i / 3 - 1, 1.0) / 9.0;
+        }
+        Assert.Equal(expected, Module1.Simpsons_rule_for_LoG(-1, 1, -1, 1, 1, 1.0), 12);
+        Assert.Equal(0.0, Module1.Simpsons_rule_for_der_x_Gaussian(-0.5, 0.5, 0.5, 1.5, 2, 1.0), 12);
+    }
+
+    [Fact]
+    public void PadImageMirrorsTheEdgeRowsAndColumns()
+    {
+        byte* graph = (byte*)Module1.NewArray(152);
+        *(int*)(graph + 28) = 3;
+        *(int*)(graph + 32) = 2;
+        byte* image = stackalloc byte[] { 1, 2, 3, 4, 5, 6 };
+        short* shorts = stackalloc short[] { 1, 2, 3, 4, 5, 6 };
+        byte* padded = Module1.PadImage((Graph*)graph, 5, image);
+        short* paddedShorts = Module1.PadImage((Graph*)graph, 5, shorts);
+        // Half is 2: padded index -2..-1 mirrors 1..0 and index n..n+1 mirrors n-1..n-2.
+        Func<int, int, int> mirror = (i, n) => i < 0 ? -i - 1 : i >= n ? 2 * n - 1 - i : i;
+        for (int y = -2; y < 4; y++)
+        {
+            for (int x = -2; x < 5; x++)
+            {
+                Assert.Equal(image[mirror(y, 2) * 3 + mirror(x, 3)], padded[(y + 2) * 7 + x + 2]);
+                Assert.Equal(shorts[mirror(y, 2) * 3 + mirror(x, 3)], paddedShorts[(y + 2) * 7 + x + 2]);
+            }
+        }
+        Module1.DeleteArray(padded);
+        Module1.DeleteArray(paddedShorts);
+        Module1.DeleteArray(graph);
+    }
+}
+
 // Drives MyForm through its own handlers, as the user's clicks would.
 internal static unsafe class Drive
 {
