@@ -699,8 +699,8 @@ internal partial class Module1
             // 100-pixel-high strip with the baseline at row 99, so the bitmap must be at least 256
             // x 100.
             double prob = (double)(*(short*)((IntPtr)scissors + 4336 + intensityLevel * 2)) / ((double)(*(short*)((IntPtr)scissors + 5872)) * *(double*)((IntPtr)scissors + 88));
-            int height_of_column = (int)(prob * (double)height_of_probability_histogram);
-            // Heights above 100 would reach negative y, which SetPixel rejects.
+            // Capped at the strip's height: a taller column would reach negative y.
+            int height_of_column = Math.Min((int)(prob * (double)height_of_probability_histogram), height_of_probability_histogram);
             for (int currHightColumnPixel = 0; currHightColumnPixel < height_of_column; currHightColumnPixel++)
             {
                 Color colourRes = Color.FromArgb(200, 0, 100);

@@ -78,6 +78,7 @@ namespace skuska
             button2.Name = "button2";
             button2.Size = new Size(75, 23);
             button2.Text = "Reset";
+            button2.Click += new EventHandler(button2_Click);
             pictureBox2.BackColor = Color.White;
             pictureBox2.Location = new Point(340, 12);
             pictureBox2.Name = "pictureBox2";
@@ -85,6 +86,9 @@ namespace skuska
             pictureBox1.Location = new Point(12, 118);
             pictureBox1.Name = "pictureBox1";
             pictureBox1.SizeMode = PictureBoxSizeMode.AutoSize;
+            pictureBox1.MouseClick += new MouseEventHandler(pictureBox1_MouseClick);
+            pictureBox1.MouseMove += new MouseEventHandler(pictureBox1_MouseMove);
+            pictureBox1.Paint += new PaintEventHandler(pictureBox1_Paint);
             openFileDialog1.Filter = "Pictures|*.png;*.bmp;*.jpg;*.jpeg;*.gif;*.tif;*.tiff|All files|*.*";
             AutoScroll = true;
             ClientSize = new Size(640, 480);
@@ -120,6 +124,7 @@ namespace skuska
                 Module1.ClearThirdVector(scissors);
                 Module1.LoadImage(graph, bmp);
                 Module1.ComputeFeatures(graph, scissors);
+                Module1.BuildGraph(graph, scissors);
             }
             ShowView();
         }
@@ -153,6 +158,103 @@ namespace skuska
         private void comboBox1_SelectedIndexChanged(object sender, EventArgs e)
         {
             ShowView();
+        }
+
+        private void pictureBox1_MouseClick(object sender, MouseEventArgs e)
+        {
+            if (e.Button != MouseButtons.Left || *(byte**)((IntPtr)graph + 16) == null)
+            {
+                return;
+            }
+            int index = e.Y * *(int*)((IntPtr)graph + 28) + e.X;
+            bool piece = *(int*)((IntPtr)scissors + 192) != -1;
+            if (piece)
+            {
+                std.ex* path = (std.ex*)((IntPtr)scissors + 264);
+                Module1.TracePath(graph, path, index);
+                // The path runs from the click back to the seed; the contour takes it seed first.
+                for (int* p = *(int**)((IntPtr)path + 16) - 1; p >= *(int**)((IntPtr)path + 8); p--)
+                {
+                    Module1.VectorPushBack((std.ex*)((IntPtr)scissors + 296), *p);
+                }
+            }
+            *(int*)((IntPtr)scissors + 192) = e.X;
+            *(int*)((IntPtr)scissors + 196) = e.Y;
+            Module1.VectorPushBack((std.ex*)((IntPtr)scissors + 4), index);
+            Module1.FindPaths(graph, index);
+            if (piece)
+            {
+                Module1.FillHistogram(graph, scissors);
+                Bitmap bmp = new Bitmap(256, 100);
+                using (Graphics g = Graphics.FromImage(bmp))
+                {
+                    g.Clear(Color.White);
+                }
+                Module1.DrawHistogram(scissors, (short*)((IntPtr)scissors + 4336), bmp);
+                SetHistogramImage(bmp);
+            }
+            pictureBox1.Invalidate();
+        }
+
+        private void SetHistogramImage(Bitmap bmp)
+        {
+            if (pictureBox2.Image != null)
+            {
+                pictureBox2.Image.Dispose();
+            }
+            pictureBox2.Image = bmp;
+        }
+
+        private void pictureBox1_MouseMove(object sender, MouseEventArgs e)
+        {
+            if (*(int*)((IntPtr)scissors + 192) == -1 || !pictureBox1.ClientRectangle.Contains(e.Location))
+            {
+                return;
+            }
+            *(int*)((IntPtr)scissors + 200) = e.X;
+            *(int*)((IntPtr)scissors + 204) = e.Y;
+            Module1.TracePath(graph, (std.ex*)((IntPtr)scissors + 264), e.Y * *(int*)((IntPtr)graph + 28) + e.X);
+            pictureBox1.Invalidate();
+        }
+
+        private void pictureBox1_Paint(object sender, PaintEventArgs e)
+        {
+            using (Brush pathBrush = new SolidBrush(Colour(5874)), seedBrush = new SolidBrush(Colour(5879)))
+            {
+                DrawMarkers(e.Graphics, pathBrush, 296);
+                DrawMarkers(e.Graphics, pathBrush, 264);
+                DrawMarkers(e.Graphics, seedBrush, 4);
+            }
+        }
+
+        private Color Colour(int offset)
+        {
+            byte* colour = (byte*)((IntPtr)scissors + offset);
+            return Color.FromArgb(colour[0], colour[1], colour[2]);
+        }
+
+        private void DrawMarkers(Graphics g, Brush brush, int vectorOffset)
+        {
+            int width = *(int*)((IntPtr)graph + 28);
+            int size = *(byte*)((IntPtr)scissors + 5882);
+            for (int* p = *(int**)((IntPtr)scissors + vectorOffset + 8); p < *(int**)((IntPtr)scissors + vectorOffset + 16); p++)
+            {
+                g.FillRectangle(brush, *p % width - size / 2, *p / width - size / 2, size, size);
+            }
+        }
+
+        private void button2_Click(object sender, EventArgs e)
+        {
+            Module1.ResetSelection(scissors);
+            Module1.ClearFirstVector(scissors);
+            Module1.ClearSecondVector(scissors);
+            Module1.ClearThirdVector(scissors);
+            for (int i = 0; i < 256; i++)
+            {
+                *(short*)((IntPtr)scissors + 4336 + i * 2) = 0;
+            }
+            SetHistogramImage(null);
+            pictureBox1.Invalidate();
         }
     }
 }

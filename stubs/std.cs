@@ -26,4 +26,25 @@ internal partial class Module1
         // Destroys the elements in [first, last); ints need nothing.
     }
 
+    internal unsafe static void VectorPushBack(std.ex* vector, int value)
+    {
+        int* first = *(int**)((IntPtr)vector + 8);
+        int* last = *(int**)((IntPtr)vector + 16);
+        if (last == *(int**)((IntPtr)vector + 24))
+        {
+            long count = last - first;
+            long capacity = count == 0 ? 8 : count * 2;
+            int* storage = (int*)Module1.NewArray((uint)(capacity * 4));
+            for (long i = 0; i < count; i++)
+            {
+                storage[i] = first[i];
+            }
+            Module1.DeleteArray(first);
+            *(int**)((IntPtr)vector + 8) = storage;
+            *(int**)((IntPtr)vector + 24) = storage + capacity;
+            last = storage + count;
+        }
+        *last = value;
+        *(int**)((IntPtr)vector + 16) = last + 1;
+    }
 }

@@ -92,6 +92,107 @@ public unsafe class FeatureTests
     }
 }
 
+public unsafe class TracingTests
+{
+    // A dark left half beside a light grey right half, the step between columns 9 and 10.
+    private static MyForm TraceTheStep()
+    {
+        MyForm form = Drive.Open(20, 20, (x, y) => x < 10 ? 0 : 200);
+        Drive.Click(form, 10, 2);
+        Drive.Click(form, 10, 17);
+        return form;
+    }
+
+    private static int[] Vector(MyForm form, int offset)
+    {
+        byte* scissors = (byte*)form.scissors;
+        int* first = *(int**)(scissors + offset + 8);
+        int[] items = new int[*(int**)(scissors + offset + 16) - first];
+        for (int i = 0; i < items.Length; i++)
+        {
+            items[i] = first[i];
+        }
+        return items;
+    }
+
+    [Fact]
+    public void ClicksAlongAStepTraceIt()
+    {
+        using (MyForm form = TraceTheStep())
+        {
+            int[] contour = Vector(form, 296);
+            Assert.Equal(16, contour.Length);
+            Assert.All(contour, p => Assert.InRange(p % 20, 9, 10));
+            Assert.Equal(new[] { 2 * 20 + 10, 17 * 20 + 10 }, Vector(form, 4));
+        }
+    }
+
+    [Fact]
+    public void HistogramCountsTheLastTracedGreyLevels()
+    {
+        using (MyForm form = TraceTheStep())
+        {
+            byte* scissors = (byte*)form.scissors;
+            byte* image = *(byte**)((byte*)form.graph + 16);
+            int[] counts = new int[256];
+            int[] contour = Vector(form, 296);
+            for (int i = Math.Max(0, contour.Length - 32); i < contour.Length; i++)
+            {
+                counts[image[contour[i]]]++;
+            }
+            Bitmap histogram = (Bitmap)Drive.Field<PictureBox>(form, "pictureBox2").Image;
+            for (int level = 0; level < 256; level++)
+            {
+                Assert.Equal(counts[level], ((short*)(scissors + 4336))[level]);
+                Assert.Equal(counts[level] == 0, histogram.GetPixel(level, 99).ToArgb() == Color.White.ToArgb());
+            }
+        }
+    }
+
+    [Fact]
+    public void ResetClearsTheSelection()
+    {
+        using (MyForm form = TraceTheStep())
+        {
+            Drive.Call(form, "button2_Click", null, EventArgs.Empty);
+            byte* scissors = (byte*)form.scissors;
+            Assert.Equal(-1, *(int*)(scissors + 192));
+            Assert.Empty(Vector(form, 4));
+            Assert.Empty(Vector(form, 264));
+            Assert.Empty(Vector(form, 296));
+            for (int level = 0; level < 256; level++)
+            {
+                Assert.Equal(0, ((short*)(scissors + 4336))[level]);
+            }
+            Assert.Null(Drive.Field<PictureBox>(form, "pictureBox2").Image);
+        }
+    }
+
+    [Fact]
+    public void CompareNodesPutsTheCheaperNodeFirst()
+    {
+        byte* nodes = stackalloc byte[160];
+        *(double*)(nodes + 72) = 1.0;
+        *(double*)(nodes + 80 + 72) = 2.0;
+        Assert.True(Module1.CompareNodes(null, (Node*)(nodes + 80), (Node*)nodes));
+        Assert.False(Module1.CompareNodes(null, (Node*)nodes, (Node*)(nodes + 80)));
+        Assert.False(Module1.CompareNodes(null, (Node*)nodes, (Node*)nodes));
+    }
+
+    [Fact]
+    public void PathAcrossAFlatAreaIsStraight()
+    {
+        using (MyForm form = Drive.Open(30, 10, (x, y) => x < 20 ? 100 : 250))
+        {
+            Drive.Click(form, 2, 5);
+            Drive.Call(form, "pictureBox1_MouseMove", null, new MouseEventArgs(MouseButtons.None, 0, 12, 5, 0));
+            int[] path = Vector(form, 264);
+            Assert.Equal(11, path.Length);
+            Assert.All(path, p => Assert.Equal(5, p / 30));
+        }
+    }
+}
+
 // Drives MyForm through its own handlers, as the user's clicks would.
 internal static unsafe class Drive
 {
@@ -125,4 +226,8 @@ internal static unsafe class Drive
         typeof(MyForm).GetMethod(name, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(form, args);
     }
 
+    internal static void Click(MyForm form, int x, int y)
+    {
+        Call(form, "pictureBox1_MouseClick", null, new MouseEventArgs(MouseButtons.Left, 1, x, y, 0));
+    }
 }
