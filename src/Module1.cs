@@ -219,6 +219,8 @@ internal partial class Module1
         // scaled by h*h/9. Example: n=1 on [-1,1]^2 gives h=1 and weights 1,4,1 / 4,16,4 / 1,4,1
         // divided by 9.
         integral = h * h / 9.0 * (Module1.LoG_function(a, c, sigma) + Module1.LoG_function(a, d, sigma) + Module1.LoG_function(b, c, sigma) + Module1.LoG_function(b, d, sigma) + 4.0 * sum5 + 2.0 * sum4 + 4.0 * sum3 + 2.0 * sum2n_2 + 4.0 * sum2n_1 + 4.0 * sumY_4 + 2.0 * sumY_3 + 2.0 * sumY_2 + 16.0 * sumY_2n_2 + 8.0 * sumY_2n_1 + 8.0 * sum_inside_all_4 + 4.0 * sum_inside_all_3);
+        Module1.DeleteArray(x_array);
+        Module1.DeleteArray(y_array);
         double result = integral;
         return result;
     }
@@ -307,6 +309,8 @@ internal partial class Module1
             }
         }
         integral = h * h / 9.0 * (Module1.Gaussian_der_x(a, c, sigma) + Module1.Gaussian_der_x(a, d, sigma) + Module1.Gaussian_der_x(b, c, sigma) + Module1.Gaussian_der_x(b, d, sigma) + 4.0 * sum5 + 2.0 * sum4 + 4.0 * sum3 + 2.0 * sum2n_2 + 4.0 * sum2n_1 + 4.0 * sumY_4 + 2.0 * sumY_3 + 2.0 * sumY_2 + 16.0 * sumY_2n_2 + 8.0 * sumY_2n_1 + 8.0 * sum_inside_all_4 + 4.0 * sum_inside_all_3);
+        Module1.DeleteArray(x_array);
+        Module1.DeleteArray(y_array);
         double result = integral;
         return result;
     }
@@ -395,6 +399,8 @@ internal partial class Module1
             }
         }
         integral = h * h / 9.0 * (Module1.Gaussian_der_y(a, c, sigma) + Module1.Gaussian_der_y(a, d, sigma) + Module1.Gaussian_der_y(b, c, sigma) + Module1.Gaussian_der_y(b, d, sigma) + 4.0 * sum5 + 2.0 * sum4 + 4.0 * sum3 + 2.0 * sum2n_2 + 4.0 * sum2n_1 + 4.0 * sumY_4 + 2.0 * sumY_3 + 2.0 * sumY_2 + 16.0 * sumY_2n_2 + 8.0 * sumY_2n_1 + 8.0 * sum_inside_all_4 + 4.0 * sum_inside_all_3);
+        Module1.DeleteArray(x_array);
+        Module1.DeleteArray(y_array);
         double result = integral;
         return result;
     }

@@ -3,6 +3,7 @@ using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
 using System.Reflection;
+using System.Runtime.InteropServices;
 using System.Windows.Forms;
 using skuska;
 using Xunit;
@@ -64,6 +65,25 @@ public unsafe class FeatureTests
         }
         Assert.Equal(expected, Module1.Simpsons_rule_for_LoG(-1, 1, -1, 1, 1, 1.0), 12);
         Assert.Equal(0.0, Module1.Simpsons_rule_for_der_x_Gaussian(-0.5, 0.5, 0.5, 1.5, 2, 1.0), 12);
+    }
+
+    [Fact]
+    public void SimpsonRulesFreeTheirGrids()
+    {
+        Action integrate = () =>
+        {
+            Module1.Simpsons_rule_for_LoG(-0.5, 0.5, -0.5, 0.5, 2, 1.0);
+            Module1.Simpsons_rule_for_der_x_Gaussian(-0.5, 0.5, -0.5, 0.5, 2, 1.0);
+            Module1.Simpsons_rule_for_der_y_Gaussian(-0.5, 0.5, -0.5, 0.5, 2, 1.0);
+        };
+        integrate();
+        long before = Malloc.InUse();
+        for (int i = 0; i < 1000; i++)
+        {
+            integrate();
+        }
+        // Leaking the two 40-byte grids of each call would keep at least 240000 bytes.
+        Assert.InRange(Malloc.InUse() - before, long.MinValue, 24000);
     }
 
     [Fact]
@@ -229,5 +249,23 @@ internal static unsafe class Drive
     internal static void Click(MyForm form, int x, int y)
     {
         Call(form, "pictureBox1_MouseClick", null, new MouseEventArgs(MouseButtons.Left, 1, x, y, 0));
+    }
+}
+
+// The C library's count of the bytes that malloc has handed out and not taken back.
+internal static unsafe class Malloc
+{
+    private struct Totals
+    {
+        public fixed long fields[10];
+    }
+
+    [DllImport("libc.so.6")]
+    private static extern Totals mallinfo2();
+
+    internal static long InUse()
+    {
+        Totals totals = mallinfo2();
+        return totals.fields[7];
     }
 }
