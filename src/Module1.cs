@@ -572,9 +572,9 @@ internal partial class Module1
             for (int j = 0; j < width; j++)
             {
                 // Linear stretch of [min,max] onto 0..255. max starts at 0 and min at aak(), so a
-                // range that lies entirely below 0 or above aak() is not tracked. A constant image
-                // makes max - min zero, which gives an infinite or NaN ratio.
-                int res = (int)((img[i * width + j] - min_img) * ((high - low) / (max_img - min_img)) + low);
+                // range that lies entirely below 0 or above aak() is not tracked. A zero range
+                // (every pixel 0) is taken as 1, so the pixels draw as low.
+                int res = (int)((img[i * width + j] - min_img) * ((high - low) / (max_img > min_img ? max_img - min_img : 1.0)) + low);
                 Color colourRes = Color.FromArgb(res, res, res);
                 bmp.SetPixel(j, i, colourRes);
             }
@@ -607,10 +607,10 @@ internal partial class Module1
         {
             for (int j = 0; j < width; j++)
             {
-                // (high-low)/(max-min) is integer division, so the scale factor is 1 unless the
-                // range is 255 or less, and a zero range throws DivideByZeroException. min starts
-                // at 0, so for bytes min always stays 0.
-                byte res = (byte)(((uint)img[i * width + j] - (uint)min_img) * (uint)((high - low) / (max_img - min_img)) + low);
+                // Linear stretch of [min,max] onto 0..255. A zero range (every pixel at min) is
+                // taken as 1, so the pixels draw as low. min starts at 0, so for bytes min always
+                // stays 0.
+                byte res = (byte)(((uint)img[i * width + j] - (uint)min_img) * (double)(high - low) / Math.Max(max_img - min_img, 1) + low);
                 Color colourRes = Color.FromArgb((int)res, (int)res, (int)res);
                 bmp.SetPixel(j, i, colourRes);
             }
@@ -643,11 +643,10 @@ internal partial class Module1
         {
             for (int j = 0; j < width; j++)
             {
-                // Integer division as in the byte overload, with the same zero-range exception.
-                // min starts at 0, so negative values do lower it, while max starts at 0 and
-                // misses values that are all negative. Results above 255 make Color.FromArgb
-                // throw.
-                short res = (short)((img[i * width + j] - min_img) * ((high - low) / (max_img - min_img)) + low);
+                // The same stretch as in the byte overload, with a zero range taken as 1. min
+                // starts at 0, so negative values do lower it, while max starts at 0 and misses
+                // values that are all negative. Results above 255 make Color.FromArgb throw.
+                short res = (short)((img[i * width + j] - min_img) * (double)(high - low) / Math.Max(max_img - min_img, 1) + low);
                 Color colourRes = Color.FromArgb((int)res, (int)res, (int)res);
                 bmp.SetPixel(j, i, colourRes);
             }

@@ -2,6 +2,7 @@ using System;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Windows.Forms;
@@ -11,7 +12,7 @@ using Xunit;
 public unsafe class OpenTests
 {
     [Fact]
-    public void OpenShowsThePictureInGrey()
+    public void OpenShowsThePictureInGreyStretchedToWhite()
     {
         int[] levels = { 0, 90, 200 };
         using (MyForm form = Drive.Open(9, 4, (x, y) => levels[x / 3]))
@@ -20,7 +21,22 @@ public unsafe class OpenTests
             Assert.Equal(new Size(9, 4), shown.Size);
             for (int x = 0; x < 9; x++)
             {
-                Assert.Equal(Color.FromArgb(levels[x / 3], levels[x / 3], levels[x / 3]), shown.GetPixel(x, 2));
+                int grey = levels[x / 3] * 255 / 200;
+                Assert.Equal(Color.FromArgb(grey, grey, grey), shown.GetPixel(x, 2));
+            }
+        }
+    }
+
+    [Fact]
+    public void EveryViewOfABlackPictureIsBlack()
+    {
+        using (MyForm form = Drive.Open(6, 4, (x, y) => 0))
+        {
+            for (int view = 0; view < 3; view++)
+            {
+                Drive.Field<ComboBox>(form, "comboBox1").SelectedIndex = view;
+                Bitmap shown = (Bitmap)Drive.Field<PictureBox>(form, "pictureBox1").Image;
+                Assert.Equal(Color.FromArgb(0, 0, 0), shown.GetPixel(3, 2));
             }
         }
     }
@@ -36,6 +52,9 @@ public unsafe class FeatureTests
             byte* scissors = (byte*)form.scissors;
             byte* fZ = *(byte**)(scissors + 236);
             double* magnitude = *(double**)(scissors + 252);
+            Drive.Field<ComboBox>(form, "comboBox1").SelectedIndex = 1;
+            Bitmap log = (Bitmap)Drive.Field<PictureBox>(form, "pictureBox1").Image;
+            Assert.Contains(255, Enumerable.Range(0, 20).Select(x => (int)log.GetPixel(x, 6).R));
             Drive.Field<ComboBox>(form, "comboBox1").SelectedIndex = 2;
             Bitmap shown = (Bitmap)Drive.Field<PictureBox>(form, "pictureBox1").Image;
             for (int y = 0; y < 12; y++)
