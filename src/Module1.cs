@@ -550,7 +550,7 @@ internal partial class Module1
         int low = 0;
         int high = 255;
         double max_img = 0.0;
-        double min_img = Module1.aak();
+        double min_img = Module1.InitialDoubleMin();
         int width = *(int*)((IntPtr)graph + 28);
         int height = *(int*)((IntPtr)graph + 32);
         for (int num = 0; num < height; num++)
@@ -571,9 +571,10 @@ internal partial class Module1
         {
             for (int j = 0; j < width; j++)
             {
-                // Linear stretch of [min,max] onto 0..255. max starts at 0 and min at aak(), so a
-                // range that lies entirely below 0 or above aak() is not tracked. A zero range
-                // (every pixel 0) is taken as 1, so the pixels draw as low.
+                // Linear stretch of [min,max] onto 0..255. max starts at 0 and min at
+                // InitialDoubleMin(), so a range that lies entirely below 0 or above
+                // InitialDoubleMin() is not tracked. A zero range (every pixel 0) is taken as 1,
+                // so the pixels draw as low.
                 int res = (int)((img[i * width + j] - min_img) * ((high - low) / (max_img > min_img ? max_img - min_img : 1.0)) + low);
                 Color colourRes = Color.FromArgb(res, res, res);
                 bmp.SetPixel(j, i, colourRes);
@@ -673,17 +674,17 @@ internal partial class Module1
 
     internal unsafe static void ClearFirstVector(Intelligent_scissors* scissors)
     {
-        Module1.VectorClear((std.ex*)((IntPtr)scissors + 4));
+        Module1.VectorClear((std.vector*)((IntPtr)scissors + 4));
     }
 
     internal unsafe static void ClearSecondVector(Intelligent_scissors* scissors)
     {
-        Module1.VectorClear((std.ex*)((IntPtr)scissors + 264));
+        Module1.VectorClear((std.vector*)((IntPtr)scissors + 264));
     }
 
     internal unsafe static void ClearThirdVector(Intelligent_scissors* scissors)
     {
-        Module1.VectorClear((std.ex*)((IntPtr)scissors + 296));
+        Module1.VectorClear((std.vector*)((IntPtr)scissors + 296));
     }
 
     internal unsafe static double LinearWeight(Intelligent_scissors* scissors, double a, double b, double N, byte value)
@@ -807,13 +808,13 @@ internal partial class Module1
         ((IDisposable)mainWindow).Dispose();
     }
 
-    internal unsafe static void VectorClear(std.ex* vector)
+    internal unsafe static void VectorClear(std.vector* vector)
     {
         // Invalidates outstanding debug iterators before the elements go away.
         Module1.OrphanAll((std._Container_base12*)vector);
         // Destroys the elements between the begin and end pointers, then sets end to begin. The
         // capacity is kept, so the storage stays allocated for reuse.
-        Module1.ail(vector, *(long*)((IntPtr)vector + 8), *(long*)((IntPtr)vector + 16));
+        Module1.DestroyRange(vector, *(long*)((IntPtr)vector + 8), *(long*)((IntPtr)vector + 16));
         *(long*)((IntPtr)vector + 16) = *(long*)((IntPtr)vector + 8);
     }
 

@@ -170,17 +170,17 @@ namespace skuska
             bool piece = *(int*)((IntPtr)scissors + 192) != -1;
             if (piece)
             {
-                std.ex* path = (std.ex*)((IntPtr)scissors + 264);
+                std.vector* path = (std.vector*)((IntPtr)scissors + 264);
                 Module1.TracePath(graph, path, index);
                 // The path runs from the click back to the seed; the contour takes it seed first.
                 for (int* p = *(int**)((IntPtr)path + 16) - 1; p >= *(int**)((IntPtr)path + 8); p--)
                 {
-                    Module1.VectorPushBack((std.ex*)((IntPtr)scissors + 296), *p);
+                    Module1.VectorPushBack((std.vector*)((IntPtr)scissors + 296), *p);
                 }
             }
             *(int*)((IntPtr)scissors + 192) = e.X;
             *(int*)((IntPtr)scissors + 196) = e.Y;
-            Module1.VectorPushBack((std.ex*)((IntPtr)scissors + 4), index);
+            Module1.VectorPushBack((std.vector*)((IntPtr)scissors + 4), index);
             Module1.FindPaths(graph, index);
             if (piece)
             {
@@ -213,7 +213,7 @@ namespace skuska
             }
             *(int*)((IntPtr)scissors + 200) = e.X;
             *(int*)((IntPtr)scissors + 204) = e.Y;
-            Module1.TracePath(graph, (std.ex*)((IntPtr)scissors + 264), e.Y * *(int*)((IntPtr)graph + 28) + e.X);
+            Module1.TracePath(graph, (std.vector*)((IntPtr)scissors + 264), e.Y * *(int*)((IntPtr)graph + 28) + e.X);
             pictureBox1.Invalidate();
         }
 

@@ -3,7 +3,7 @@ using System.Drawing;
 
 internal partial class Module1
 {
-    internal static double aak()
+    internal static double InitialDoubleMin()
     {
         // The smallest positive normal double, the start value of DrawImage's minimum.
         double result = 2.2250738585072014E-308;
@@ -256,7 +256,7 @@ internal partial class Module1
         }
     }
 
-    internal unsafe static void TracePath(Graph* graph, std.ex* path, int target)
+    internal unsafe static void TracePath(Graph* graph, std.vector* path, int target)
     {
         Module1.VectorClear(path);
         Node* nodes = *(Node**)((IntPtr)graph + 76);

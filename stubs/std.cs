@@ -14,19 +14,19 @@ namespace std
 
     [StructLayout(LayoutKind.Sequential, Size = 32)]
     [NativeCppClass]
-    internal struct ex
+    internal struct vector
     {
     }
 }
 
 internal partial class Module1
 {
-    internal unsafe static void ail(std.ex* vector, long first, long last)
+    internal unsafe static void DestroyRange(std.vector* vector, long first, long last)
     {
         // Destroys the elements in [first, last); ints need nothing.
     }
 
-    internal unsafe static void VectorPushBack(std.ex* vector, int value)
+    internal unsafe static void VectorPushBack(std.vector* vector, int value)
     {
         int* first = *(int**)((IntPtr)vector + 8);
         int* last = *(int**)((IntPtr)vector + 16);
