@@ -154,64 +154,64 @@ internal partial class Module1
             x_array[i] = a + (double)i * h;
             y_array[i] = c + (double)i * h;
         }
-        for (int j = 1; j <= n; j++)
+        for (int i = 1; i <= n; i++)
         {
-            sum5 += Module1.LoG_function(a, y_array[2 * j - 1], sigma);
+            sum5 += Module1.LoG_function(a, y_array[2 * i - 1], sigma);
         }
-        for (int k = 1; k <= n - 1; k++)
+        for (int i = 1; i <= n - 1; i++)
         {
-            sum4 += Module1.LoG_function(a, y_array[2 * k], sigma);
+            sum4 += Module1.LoG_function(a, y_array[2 * i], sigma);
         }
-        for (int l = 1; l <= n; l++)
+        for (int i = 1; i <= n; i++)
         {
-            sum3 += Module1.LoG_function(b, y_array[2 * l - 1], sigma);
+            sum3 += Module1.LoG_function(b, y_array[2 * i - 1], sigma);
         }
-        for (int m = 1; m <= n - 1; m++)
+        for (int i = 1; i <= n - 1; i++)
         {
-            sum2n_2 += Module1.LoG_function(b, y_array[2 * m], sigma);
+            sum2n_2 += Module1.LoG_function(b, y_array[2 * i], sigma);
         }
-        for (int num = 1; num <= n; num++)
+        for (int i = 1; i <= n; i++)
         {
-            sum2n_1 += Module1.LoG_function(x_array[2 * num - 1], c, sigma);
+            sum2n_1 += Module1.LoG_function(x_array[2 * i - 1], c, sigma);
         }
-        for (int num2 = 1; num2 <= n; num2++)
+        for (int i = 1; i <= n; i++)
         {
-            sumY_4 += Module1.LoG_function(x_array[2 * num2 - 1], d, sigma);
+            sumY_4 += Module1.LoG_function(x_array[2 * i - 1], d, sigma);
         }
-        for (int num3 = 1; num3 <= n - 1; num3++)
+        for (int i = 1; i <= n - 1; i++)
         {
-            sumY_3 += Module1.LoG_function(x_array[2 * num3], c, sigma);
+            sumY_3 += Module1.LoG_function(x_array[2 * i], c, sigma);
         }
-        for (int num4 = 1; num4 <= n - 1; num4++)
+        for (int i = 1; i <= n - 1; i++)
         {
-            sumY_2 += Module1.LoG_function(x_array[2 * num4], d, sigma);
+            sumY_2 += Module1.LoG_function(x_array[2 * i], d, sigma);
         }
-        for (int num5 = 1; num5 <= n; num5++)
+        for (int i = 1; i <= n; i++)
         {
-            for (int num6 = 1; num6 <= n; num6++)
+            for (int j = 1; j <= n; j++)
             {
-                sumY_2n_2 += Module1.LoG_function(x_array[2 * num6 - 1], y_array[2 * num5 - 1], sigma);
+                sumY_2n_2 += Module1.LoG_function(x_array[2 * j - 1], y_array[2 * i - 1], sigma);
             }
         }
-        for (int num7 = 1; num7 <= n - 1; num7++)
+        for (int i = 1; i <= n - 1; i++)
         {
-            for (int num8 = 1; num8 <= n; num8++)
+            for (int j = 1; j <= n; j++)
             {
-                sumY_2n_1 += Module1.LoG_function(x_array[2 * num8 - 1], y_array[2 * num7], sigma);
+                sumY_2n_1 += Module1.LoG_function(x_array[2 * j - 1], y_array[2 * i], sigma);
             }
         }
-        for (int num9 = 1; num9 <= n; num9++)
+        for (int i = 1; i <= n; i++)
         {
-            for (int num10 = 1; num10 <= n - 1; num10++)
+            for (int j = 1; j <= n - 1; j++)
             {
-                sum_inside_all_4 += Module1.LoG_function(x_array[2 * num10], y_array[2 * num9 - 1], sigma);
+                sum_inside_all_4 += Module1.LoG_function(x_array[2 * j], y_array[2 * i - 1], sigma);
             }
         }
-        for (int num11 = 1; num11 <= n - 1; num11++)
+        for (int i = 1; i <= n - 1; i++)
         {
-            for (int num12 = 1; num12 <= n - 1; num12++)
+            for (int j = 1; j <= n - 1; j++)
             {
-                sum_inside_all_3 += Module1.LoG_function(x_array[2 * num12], y_array[2 * num11], sigma);
+                sum_inside_all_3 += Module1.LoG_function(x_array[2 * j], y_array[2 * i], sigma);
             }
         }
         // Composite 2D Simpson weights are products of the 1D weights 1,4,2,...,4,1: corners get
@@ -248,64 +248,64 @@ internal partial class Module1
             x_array[i] = a + (double)i * h;
             y_array[i] = c + (double)i * h;
         }
-        for (int j = 1; j <= n; j++)
+        for (int i = 1; i <= n; i++)
         {
-            sum5 += Module1.Gaussian_der_x(a, y_array[2 * j - 1], sigma);
+            sum5 += Module1.Gaussian_der_x(a, y_array[2 * i - 1], sigma);
         }
-        for (int k = 1; k <= n - 1; k++)
+        for (int i = 1; i <= n - 1; i++)
         {
-            sum4 += Module1.Gaussian_der_x(a, y_array[2 * k], sigma);
+            sum4 += Module1.Gaussian_der_x(a, y_array[2 * i], sigma);
         }
-        for (int l = 1; l <= n; l++)
+        for (int i = 1; i <= n; i++)
         {
-            sum3 += Module1.Gaussian_der_x(b, y_array[2 * l - 1], sigma);
+            sum3 += Module1.Gaussian_der_x(b, y_array[2 * i - 1], sigma);
         }
-        for (int m = 1; m <= n - 1; m++)
+        for (int i = 1; i <= n - 1; i++)
         {
-            sum2n_2 += Module1.Gaussian_der_x(b, y_array[2 * m], sigma);
+            sum2n_2 += Module1.Gaussian_der_x(b, y_array[2 * i], sigma);
         }
-        for (int num = 1; num <= n; num++)
+        for (int i = 1; i <= n; i++)
         {
-            sum2n_1 += Module1.Gaussian_der_x(x_array[2 * num - 1], c, sigma);
+            sum2n_1 += Module1.Gaussian_der_x(x_array[2 * i - 1], c, sigma);
         }
-        for (int num2 = 1; num2 <= n; num2++)
+        for (int i = 1; i <= n; i++)
         {
-            sumY_4 += Module1.Gaussian_der_x(x_array[2 * num2 - 1], d, sigma);
+            sumY_4 += Module1.Gaussian_der_x(x_array[2 * i - 1], d, sigma);
         }
-        for (int num3 = 1; num3 <= n - 1; num3++)
+        for (int i = 1; i <= n - 1; i++)
         {
-            sumY_3 += Module1.Gaussian_der_x(x_array[2 * num3], c, sigma);
+            sumY_3 += Module1.Gaussian_der_x(x_array[2 * i], c, sigma);
         }
-        for (int num4 = 1; num4 <= n - 1; num4++)
+        for (int i = 1; i <= n - 1; i++)
         {
-            sumY_2 += Module1.Gaussian_der_x(x_array[2 * num4], d, sigma);
+            sumY_2 += Module1.Gaussian_der_x(x_array[2 * i], d, sigma);
         }
-        for (int num5 = 1; num5 <= n; num5++)
+        for (int i = 1; i <= n; i++)
         {
-            for (int num6 = 1; num6 <= n; num6++)
+            for (int j = 1; j <= n; j++)
             {
-                sumY_2n_2 += Module1.Gaussian_der_x(x_array[2 * num6 - 1], y_array[2 * num5 - 1], sigma);
+                sumY_2n_2 += Module1.Gaussian_der_x(x_array[2 * j - 1], y_array[2 * i - 1], sigma);
             }
         }
-        for (int num7 = 1; num7 <= n - 1; num7++)
+        for (int i = 1; i <= n - 1; i++)
         {
-            for (int num8 = 1; num8 <= n; num8++)
+            for (int j = 1; j <= n; j++)
             {
-                sumY_2n_1 += Module1.Gaussian_der_x(x_array[2 * num8 - 1], y_array[2 * num7], sigma);
+                sumY_2n_1 += Module1.Gaussian_der_x(x_array[2 * j - 1], y_array[2 * i], sigma);
             }
         }
-        for (int num9 = 1; num9 <= n; num9++)
+        for (int i = 1; i <= n; i++)
         {
-            for (int num10 = 1; num10 <= n - 1; num10++)
+            for (int j = 1; j <= n - 1; j++)
             {
-                sum_inside_all_4 += Module1.Gaussian_der_x(x_array[2 * num10], y_array[2 * num9 - 1], sigma);
+                sum_inside_all_4 += Module1.Gaussian_der_x(x_array[2 * j], y_array[2 * i - 1], sigma);
             }
         }
-        for (int num11 = 1; num11 <= n - 1; num11++)
+        for (int i = 1; i <= n - 1; i++)
         {
-            for (int num12 = 1; num12 <= n - 1; num12++)
+            for (int j = 1; j <= n - 1; j++)
             {
-                sum_inside_all_3 += Module1.Gaussian_der_x(x_array[2 * num12], y_array[2 * num11], sigma);
+                sum_inside_all_3 += Module1.Gaussian_der_x(x_array[2 * j], y_array[2 * i], sigma);
             }
         }
         integral = h * h / 9.0 * (Module1.Gaussian_der_x(a, c, sigma) + Module1.Gaussian_der_x(a, d, sigma) + Module1.Gaussian_der_x(b, c, sigma) + Module1.Gaussian_der_x(b, d, sigma) + 4.0 * sum5 + 2.0 * sum4 + 4.0 * sum3 + 2.0 * sum2n_2 + 4.0 * sum2n_1 + 4.0 * sumY_4 + 2.0 * sumY_3 + 2.0 * sumY_2 + 16.0 * sumY_2n_2 + 8.0 * sumY_2n_1 + 8.0 * sum_inside_all_4 + 4.0 * sum_inside_all_3);
@@ -338,64 +338,64 @@ internal partial class Module1
             x_array[i] = a + (double)i * h;
             y_array[i] = c + (double)i * h;
         }
-        for (int j = 1; j <= n; j++)
+        for (int i = 1; i <= n; i++)
         {
-            sum5 += Module1.Gaussian_der_y(a, y_array[2 * j - 1], sigma);
+            sum5 += Module1.Gaussian_der_y(a, y_array[2 * i - 1], sigma);
         }
-        for (int k = 1; k <= n - 1; k++)
+        for (int i = 1; i <= n - 1; i++)
         {
-            sum4 += Module1.Gaussian_der_y(a, y_array[2 * k], sigma);
+            sum4 += Module1.Gaussian_der_y(a, y_array[2 * i], sigma);
         }
-        for (int l = 1; l <= n; l++)
+        for (int i = 1; i <= n; i++)
         {
-            sum3 += Module1.Gaussian_der_y(b, y_array[2 * l - 1], sigma);
+            sum3 += Module1.Gaussian_der_y(b, y_array[2 * i - 1], sigma);
         }
-        for (int m = 1; m <= n - 1; m++)
+        for (int i = 1; i <= n - 1; i++)
         {
-            sum2n_2 += Module1.Gaussian_der_y(b, y_array[2 * m], sigma);
+            sum2n_2 += Module1.Gaussian_der_y(b, y_array[2 * i], sigma);
         }
-        for (int num = 1; num <= n; num++)
+        for (int i = 1; i <= n; i++)
         {
-            sum2n_1 += Module1.Gaussian_der_y(x_array[2 * num - 1], c, sigma);
+            sum2n_1 += Module1.Gaussian_der_y(x_array[2 * i - 1], c, sigma);
         }
-        for (int num2 = 1; num2 <= n; num2++)
+        for (int i = 1; i <= n; i++)
         {
-            sumY_4 += Module1.Gaussian_der_y(x_array[2 * num2 - 1], d, sigma);
+            sumY_4 += Module1.Gaussian_der_y(x_array[2 * i - 1], d, sigma);
         }
-        for (int num3 = 1; num3 <= n - 1; num3++)
+        for (int i = 1; i <= n - 1; i++)
         {
-            sumY_3 += Module1.Gaussian_der_y(x_array[2 * num3], c, sigma);
+            sumY_3 += Module1.Gaussian_der_y(x_array[2 * i], c, sigma);
         }
-        for (int num4 = 1; num4 <= n - 1; num4++)
+        for (int i = 1; i <= n - 1; i++)
         {
-            sumY_2 += Module1.Gaussian_der_y(x_array[2 * num4], d, sigma);
+            sumY_2 += Module1.Gaussian_der_y(x_array[2 * i], d, sigma);
         }
-        for (int num5 = 1; num5 <= n; num5++)
+        for (int i = 1; i <= n; i++)
         {
-            for (int num6 = 1; num6 <= n; num6++)
+            for (int j = 1; j <= n; j++)
             {
-                sumY_2n_2 += Module1.Gaussian_der_y(x_array[2 * num6 - 1], y_array[2 * num5 - 1], sigma);
+                sumY_2n_2 += Module1.Gaussian_der_y(x_array[2 * j - 1], y_array[2 * i - 1], sigma);
             }
         }
-        for (int num7 = 1; num7 <= n - 1; num7++)
+        for (int i = 1; i <= n - 1; i++)
         {
-            for (int num8 = 1; num8 <= n; num8++)
+            for (int j = 1; j <= n; j++)
             {
-                sumY_2n_1 += Module1.Gaussian_der_y(x_array[2 * num8 - 1], y_array[2 * num7], sigma);
+                sumY_2n_1 += Module1.Gaussian_der_y(x_array[2 * j - 1], y_array[2 * i], sigma);
             }
         }
-        for (int num9 = 1; num9 <= n; num9++)
+        for (int i = 1; i <= n; i++)
         {
-            for (int num10 = 1; num10 <= n - 1; num10++)
+            for (int j = 1; j <= n - 1; j++)
             {
-                sum_inside_all_4 += Module1.Gaussian_der_y(x_array[2 * num10], y_array[2 * num9 - 1], sigma);
+                sum_inside_all_4 += Module1.Gaussian_der_y(x_array[2 * j], y_array[2 * i - 1], sigma);
             }
         }
-        for (int num11 = 1; num11 <= n - 1; num11++)
+        for (int i = 1; i <= n - 1; i++)
         {
-            for (int num12 = 1; num12 <= n - 1; num12++)
+            for (int j = 1; j <= n - 1; j++)
             {
-                sum_inside_all_3 += Module1.Gaussian_der_y(x_array[2 * num12], y_array[2 * num11], sigma);
+                sum_inside_all_3 += Module1.Gaussian_der_y(x_array[2 * j], y_array[2 * i], sigma);
             }
         }
         integral = h * h / 9.0 * (Module1.Gaussian_der_y(a, c, sigma) + Module1.Gaussian_der_y(a, d, sigma) + Module1.Gaussian_der_y(b, c, sigma) + Module1.Gaussian_der_y(b, d, sigma) + 4.0 * sum5 + 2.0 * sum4 + 4.0 * sum3 + 2.0 * sum2n_2 + 4.0 * sum2n_1 + 4.0 * sumY_4 + 2.0 * sumY_3 + 2.0 * sumY_2 + 16.0 * sumY_2n_2 + 8.0 * sumY_2n_1 + 8.0 * sum_inside_all_4 + 4.0 * sum_inside_all_3);
@@ -553,17 +553,17 @@ internal partial class Module1
         double min_img = Module1.InitialDoubleMin();
         int width = *(int*)((IntPtr)graph + 28);
         int height = *(int*)((IntPtr)graph + 32);
-        for (int num = 0; num < height; num++)
+        for (int i = 0; i < height; i++)
         {
-            for (int num2 = 0; num2 < width; num2++)
+            for (int j = 0; j < width; j++)
             {
-                if (img[num * width + num2] < min_img)
+                if (img[i * width + j] < min_img)
                 {
-                    min_img = img[num * width + num2];
+                    min_img = img[i * width + j];
                 }
-                if (img[num * width + num2] > max_img)
+                if (img[i * width + j] > max_img)
                 {
-                    max_img = img[num * width + num2];
+                    max_img = img[i * width + j];
                 }
             }
         }
@@ -590,17 +590,17 @@ internal partial class Module1
         byte min_img = Module1.InitialByteMin();
         int width = *(int*)((IntPtr)graph + 28);
         int height = *(int*)((IntPtr)graph + 32);
-        for (int num = 0; num < height; num++)
+        for (int i = 0; i < height; i++)
         {
-            for (int num2 = 0; num2 < width; num2++)
+            for (int j = 0; j < width; j++)
             {
-                if (img[num * width + num2] < min_img)
+                if (img[i * width + j] < min_img)
                 {
-                    min_img = img[num * width + num2];
+                    min_img = img[i * width + j];
                 }
-                if (img[num * width + num2] > max_img)
+                if (img[i * width + j] > max_img)
                 {
-                    max_img = img[num * width + num2];
+                    max_img = img[i * width + j];
                 }
             }
         }
@@ -626,17 +626,17 @@ internal partial class Module1
         short min_img = Module1.InitialShortMin();
         int width = *(int*)((IntPtr)graph + 28);
         int height = *(int*)((IntPtr)graph + 32);
-        for (int num = 0; num < height; num++)
+        for (int i = 0; i < height; i++)
         {
-            for (int num2 = 0; num2 < width; num2++)
+            for (int j = 0; j < width; j++)
             {
-                if (img[num * width + num2] < min_img)
+                if (img[i * width + j] < min_img)
                 {
-                    min_img = img[num * width + num2];
+                    min_img = img[i * width + j];
                 }
-                if (img[num * width + num2] > max_img)
+                if (img[i * width + j] > max_img)
                 {
-                    max_img = img[num * width + num2];
+                    max_img = img[i * width + j];
                 }
             }
         }
