@@ -134,18 +134,20 @@ internal partial class Module1
         double* x_array = Module1.AllocateDoubles(n);
         double* y_array = Module1.AllocateDoubles(n);
         double integral = 0.0;
-        double sum5 = 0.0;
-        double sum4 = 0.0;
-        double sum3 = 0.0;
-        double sum2n_2 = 0.0;
-        double sum2n_1 = 0.0;
-        double sumY_4 = 0.0;
-        double sumY_3 = 0.0;
-        double sumY_2 = 0.0;
-        double sumY_2n_2 = 0.0;
-        double sumY_2n_1 = 0.0;
-        double sum_inside_all_4 = 0.0;
-        double sum_inside_all_3 = 0.0;
+        // Edge sums are named by their edge (x = a or b, y = c or d) and the parity of the grid
+        // index along it, inside sums by the parities of the x and then the y index.
+        double sum_a_odd = 0.0;
+        double sum_a_even = 0.0;
+        double sum_b_odd = 0.0;
+        double sum_b_even = 0.0;
+        double sum_c_odd = 0.0;
+        double sum_d_odd = 0.0;
+        double sum_c_even = 0.0;
+        double sum_d_even = 0.0;
+        double sum_inside_odd_odd = 0.0;
+        double sum_inside_odd_even = 0.0;
+        double sum_inside_even_odd = 0.0;
+        double sum_inside_even_even = 0.0;
         // Builds 2n+1 evenly spaced abscissas per axis. The same step h is used for y, so the y
         // range must be as long as the x range (d - c = b - a). Otherwise d is not the last y
         // point and the edge sums mix two grids.
@@ -156,69 +158,69 @@ internal partial class Module1
         }
         for (int i = 1; i <= n; i++)
         {
-            sum5 += Module1.LoG_function(a, y_array[2 * i - 1], sigma);
+            sum_a_odd += Module1.LoG_function(a, y_array[2 * i - 1], sigma);
         }
         for (int i = 1; i <= n - 1; i++)
         {
-            sum4 += Module1.LoG_function(a, y_array[2 * i], sigma);
+            sum_a_even += Module1.LoG_function(a, y_array[2 * i], sigma);
         }
         for (int i = 1; i <= n; i++)
         {
-            sum3 += Module1.LoG_function(b, y_array[2 * i - 1], sigma);
+            sum_b_odd += Module1.LoG_function(b, y_array[2 * i - 1], sigma);
         }
         for (int i = 1; i <= n - 1; i++)
         {
-            sum2n_2 += Module1.LoG_function(b, y_array[2 * i], sigma);
+            sum_b_even += Module1.LoG_function(b, y_array[2 * i], sigma);
         }
         for (int i = 1; i <= n; i++)
         {
-            sum2n_1 += Module1.LoG_function(x_array[2 * i - 1], c, sigma);
+            sum_c_odd += Module1.LoG_function(x_array[2 * i - 1], c, sigma);
         }
         for (int i = 1; i <= n; i++)
         {
-            sumY_4 += Module1.LoG_function(x_array[2 * i - 1], d, sigma);
+            sum_d_odd += Module1.LoG_function(x_array[2 * i - 1], d, sigma);
         }
         for (int i = 1; i <= n - 1; i++)
         {
-            sumY_3 += Module1.LoG_function(x_array[2 * i], c, sigma);
+            sum_c_even += Module1.LoG_function(x_array[2 * i], c, sigma);
         }
         for (int i = 1; i <= n - 1; i++)
         {
-            sumY_2 += Module1.LoG_function(x_array[2 * i], d, sigma);
+            sum_d_even += Module1.LoG_function(x_array[2 * i], d, sigma);
         }
         for (int i = 1; i <= n; i++)
         {
             for (int j = 1; j <= n; j++)
             {
-                sumY_2n_2 += Module1.LoG_function(x_array[2 * j - 1], y_array[2 * i - 1], sigma);
+                sum_inside_odd_odd += Module1.LoG_function(x_array[2 * j - 1], y_array[2 * i - 1], sigma);
             }
         }
         for (int i = 1; i <= n - 1; i++)
         {
             for (int j = 1; j <= n; j++)
             {
-                sumY_2n_1 += Module1.LoG_function(x_array[2 * j - 1], y_array[2 * i], sigma);
+                sum_inside_odd_even += Module1.LoG_function(x_array[2 * j - 1], y_array[2 * i], sigma);
             }
         }
         for (int i = 1; i <= n; i++)
         {
             for (int j = 1; j <= n - 1; j++)
             {
-                sum_inside_all_4 += Module1.LoG_function(x_array[2 * j], y_array[2 * i - 1], sigma);
+                sum_inside_even_odd += Module1.LoG_function(x_array[2 * j], y_array[2 * i - 1], sigma);
             }
         }
         for (int i = 1; i <= n - 1; i++)
         {
             for (int j = 1; j <= n - 1; j++)
             {
-                sum_inside_all_3 += Module1.LoG_function(x_array[2 * j], y_array[2 * i], sigma);
+                sum_inside_even_even += Module1.LoG_function(x_array[2 * j], y_array[2 * i], sigma);
             }
         }
         // Composite 2D Simpson weights are products of the 1D weights 1,4,2,...,4,1: corners get
         // 1, odd edge points 4, even edge points 2, odd-odd interior 16, mixed 8, even-even 4, all
         // scaled by h*h/9. Example: n=1 on [-1,1]^2 gives h=1 and weights 1,4,1 / 4,16,4 / 1,4,1
         // divided by 9.
-        integral = h * h / 9.0 * (Module1.LoG_function(a, c, sigma) + Module1.LoG_function(a, d, sigma) + Module1.LoG_function(b, c, sigma) + Module1.LoG_function(b, d, sigma) + 4.0 * sum5 + 2.0 * sum4 + 4.0 * sum3 + 2.0 * sum2n_2 + 4.0 * sum2n_1 + 4.0 * sumY_4 + 2.0 * sumY_3 + 2.0 * sumY_2 + 16.0 * sumY_2n_2 + 8.0 * sumY_2n_1 + 8.0 * sum_inside_all_4 + 4.0 * sum_inside_all_3);
+        integral = h * h / 9.0 * (Module1.LoG_function(a, c, sigma) + Module1.LoG_function(a, d, sigma) + Module1.LoG_function(b, c, sigma) + Module1.LoG_function(b, d, sigma) + 4.0 * sum_a_odd + 2.0 * sum_a_even + 4.0 * sum_b_odd + 2.0 * sum_b_even + 4.0 * sum_c_odd + 4.0 * sum_d_odd + 2.0 * sum_c_even + 2.0 * sum_d_even + 16.0 * sum_inside_odd_odd + 8.0 * sum_inside_odd_even + 8.0 * sum_inside_even_odd + 4.0 * sum_inside_even_even);
         Module1.DeleteArray(x_array);
         Module1.DeleteArray(y_array);
         double result = integral;
@@ -231,18 +233,18 @@ internal partial class Module1
         double* x_array = Module1.AllocateDoubles(n);
         double* y_array = Module1.AllocateDoubles(n);
         double integral = 0.0;
-        double sum5 = 0.0;
-        double sum4 = 0.0;
-        double sum3 = 0.0;
-        double sum2n_2 = 0.0;
-        double sum2n_1 = 0.0;
-        double sumY_4 = 0.0;
-        double sumY_3 = 0.0;
-        double sumY_2 = 0.0;
-        double sumY_2n_2 = 0.0;
-        double sumY_2n_1 = 0.0;
-        double sum_inside_all_4 = 0.0;
-        double sum_inside_all_3 = 0.0;
+        double sum_a_odd = 0.0;
+        double sum_a_even = 0.0;
+        double sum_b_odd = 0.0;
+        double sum_b_even = 0.0;
+        double sum_c_odd = 0.0;
+        double sum_d_odd = 0.0;
+        double sum_c_even = 0.0;
+        double sum_d_even = 0.0;
+        double sum_inside_odd_odd = 0.0;
+        double sum_inside_odd_even = 0.0;
+        double sum_inside_even_odd = 0.0;
+        double sum_inside_even_even = 0.0;
         for (int i = 0; i <= 2 * n; i++)
         {
             x_array[i] = a + (double)i * h;
@@ -250,65 +252,65 @@ internal partial class Module1
         }
         for (int i = 1; i <= n; i++)
         {
-            sum5 += Module1.Gaussian_der_x(a, y_array[2 * i - 1], sigma);
+            sum_a_odd += Module1.Gaussian_der_x(a, y_array[2 * i - 1], sigma);
         }
         for (int i = 1; i <= n - 1; i++)
         {
-            sum4 += Module1.Gaussian_der_x(a, y_array[2 * i], sigma);
+            sum_a_even += Module1.Gaussian_der_x(a, y_array[2 * i], sigma);
         }
         for (int i = 1; i <= n; i++)
         {
-            sum3 += Module1.Gaussian_der_x(b, y_array[2 * i - 1], sigma);
+            sum_b_odd += Module1.Gaussian_der_x(b, y_array[2 * i - 1], sigma);
         }
         for (int i = 1; i <= n - 1; i++)
         {
-            sum2n_2 += Module1.Gaussian_der_x(b, y_array[2 * i], sigma);
+            sum_b_even += Module1.Gaussian_der_x(b, y_array[2 * i], sigma);
         }
         for (int i = 1; i <= n; i++)
         {
-            sum2n_1 += Module1.Gaussian_der_x(x_array[2 * i - 1], c, sigma);
+            sum_c_odd += Module1.Gaussian_der_x(x_array[2 * i - 1], c, sigma);
         }
         for (int i = 1; i <= n; i++)
         {
-            sumY_4 += Module1.Gaussian_der_x(x_array[2 * i - 1], d, sigma);
+            sum_d_odd += Module1.Gaussian_der_x(x_array[2 * i - 1], d, sigma);
         }
         for (int i = 1; i <= n - 1; i++)
         {
-            sumY_3 += Module1.Gaussian_der_x(x_array[2 * i], c, sigma);
+            sum_c_even += Module1.Gaussian_der_x(x_array[2 * i], c, sigma);
         }
         for (int i = 1; i <= n - 1; i++)
         {
-            sumY_2 += Module1.Gaussian_der_x(x_array[2 * i], d, sigma);
+            sum_d_even += Module1.Gaussian_der_x(x_array[2 * i], d, sigma);
         }
         for (int i = 1; i <= n; i++)
         {
             for (int j = 1; j <= n; j++)
             {
-                sumY_2n_2 += Module1.Gaussian_der_x(x_array[2 * j - 1], y_array[2 * i - 1], sigma);
+                sum_inside_odd_odd += Module1.Gaussian_der_x(x_array[2 * j - 1], y_array[2 * i - 1], sigma);
             }
         }
         for (int i = 1; i <= n - 1; i++)
         {
             for (int j = 1; j <= n; j++)
             {
-                sumY_2n_1 += Module1.Gaussian_der_x(x_array[2 * j - 1], y_array[2 * i], sigma);
+                sum_inside_odd_even += Module1.Gaussian_der_x(x_array[2 * j - 1], y_array[2 * i], sigma);
             }
         }
         for (int i = 1; i <= n; i++)
         {
             for (int j = 1; j <= n - 1; j++)
             {
-                sum_inside_all_4 += Module1.Gaussian_der_x(x_array[2 * j], y_array[2 * i - 1], sigma);
+                sum_inside_even_odd += Module1.Gaussian_der_x(x_array[2 * j], y_array[2 * i - 1], sigma);
             }
         }
         for (int i = 1; i <= n - 1; i++)
         {
             for (int j = 1; j <= n - 1; j++)
             {
-                sum_inside_all_3 += Module1.Gaussian_der_x(x_array[2 * j], y_array[2 * i], sigma);
+                sum_inside_even_even += Module1.Gaussian_der_x(x_array[2 * j], y_array[2 * i], sigma);
             }
         }
-        integral = h * h / 9.0 * (Module1.Gaussian_der_x(a, c, sigma) + Module1.Gaussian_der_x(a, d, sigma) + Module1.Gaussian_der_x(b, c, sigma) + Module1.Gaussian_der_x(b, d, sigma) + 4.0 * sum5 + 2.0 * sum4 + 4.0 * sum3 + 2.0 * sum2n_2 + 4.0 * sum2n_1 + 4.0 * sumY_4 + 2.0 * sumY_3 + 2.0 * sumY_2 + 16.0 * sumY_2n_2 + 8.0 * sumY_2n_1 + 8.0 * sum_inside_all_4 + 4.0 * sum_inside_all_3);
+        integral = h * h / 9.0 * (Module1.Gaussian_der_x(a, c, sigma) + Module1.Gaussian_der_x(a, d, sigma) + Module1.Gaussian_der_x(b, c, sigma) + Module1.Gaussian_der_x(b, d, sigma) + 4.0 * sum_a_odd + 2.0 * sum_a_even + 4.0 * sum_b_odd + 2.0 * sum_b_even + 4.0 * sum_c_odd + 4.0 * sum_d_odd + 2.0 * sum_c_even + 2.0 * sum_d_even + 16.0 * sum_inside_odd_odd + 8.0 * sum_inside_odd_even + 8.0 * sum_inside_even_odd + 4.0 * sum_inside_even_even);
         Module1.DeleteArray(x_array);
         Module1.DeleteArray(y_array);
         double result = integral;
@@ -321,18 +323,18 @@ internal partial class Module1
         double* x_array = Module1.AllocateDoubles(n);
         double* y_array = Module1.AllocateDoubles(n);
         double integral = 0.0;
-        double sum5 = 0.0;
-        double sum4 = 0.0;
-        double sum3 = 0.0;
-        double sum2n_2 = 0.0;
-        double sum2n_1 = 0.0;
-        double sumY_4 = 0.0;
-        double sumY_3 = 0.0;
-        double sumY_2 = 0.0;
-        double sumY_2n_2 = 0.0;
-        double sumY_2n_1 = 0.0;
-        double sum_inside_all_4 = 0.0;
-        double sum_inside_all_3 = 0.0;
+        double sum_a_odd = 0.0;
+        double sum_a_even = 0.0;
+        double sum_b_odd = 0.0;
+        double sum_b_even = 0.0;
+        double sum_c_odd = 0.0;
+        double sum_d_odd = 0.0;
+        double sum_c_even = 0.0;
+        double sum_d_even = 0.0;
+        double sum_inside_odd_odd = 0.0;
+        double sum_inside_odd_even = 0.0;
+        double sum_inside_even_odd = 0.0;
+        double sum_inside_even_even = 0.0;
         for (int i = 0; i <= 2 * n; i++)
         {
             x_array[i] = a + (double)i * h;
@@ -340,65 +342,65 @@ internal partial class Module1
         }
         for (int i = 1; i <= n; i++)
         {
-            sum5 += Module1.Gaussian_der_y(a, y_array[2 * i - 1], sigma);
+            sum_a_odd += Module1.Gaussian_der_y(a, y_array[2 * i - 1], sigma);
         }
         for (int i = 1; i <= n - 1; i++)
         {
-            sum4 += Module1.Gaussian_der_y(a, y_array[2 * i], sigma);
+            sum_a_even += Module1.Gaussian_der_y(a, y_array[2 * i], sigma);
         }
         for (int i = 1; i <= n; i++)
         {
-            sum3 += Module1.Gaussian_der_y(b, y_array[2 * i - 1], sigma);
+            sum_b_odd += Module1.Gaussian_der_y(b, y_array[2 * i - 1], sigma);
         }
         for (int i = 1; i <= n - 1; i++)
         {
-            sum2n_2 += Module1.Gaussian_der_y(b, y_array[2 * i], sigma);
+            sum_b_even += Module1.Gaussian_der_y(b, y_array[2 * i], sigma);
         }
         for (int i = 1; i <= n; i++)
         {
-            sum2n_1 += Module1.Gaussian_der_y(x_array[2 * i - 1], c, sigma);
+            sum_c_odd += Module1.Gaussian_der_y(x_array[2 * i - 1], c, sigma);
         }
         for (int i = 1; i <= n; i++)
         {
-            sumY_4 += Module1.Gaussian_der_y(x_array[2 * i - 1], d, sigma);
+            sum_d_odd += Module1.Gaussian_der_y(x_array[2 * i - 1], d, sigma);
         }
         for (int i = 1; i <= n - 1; i++)
         {
-            sumY_3 += Module1.Gaussian_der_y(x_array[2 * i], c, sigma);
+            sum_c_even += Module1.Gaussian_der_y(x_array[2 * i], c, sigma);
         }
         for (int i = 1; i <= n - 1; i++)
         {
-            sumY_2 += Module1.Gaussian_der_y(x_array[2 * i], d, sigma);
+            sum_d_even += Module1.Gaussian_der_y(x_array[2 * i], d, sigma);
         }
         for (int i = 1; i <= n; i++)
         {
             for (int j = 1; j <= n; j++)
             {
-                sumY_2n_2 += Module1.Gaussian_der_y(x_array[2 * j - 1], y_array[2 * i - 1], sigma);
+                sum_inside_odd_odd += Module1.Gaussian_der_y(x_array[2 * j - 1], y_array[2 * i - 1], sigma);
             }
         }
         for (int i = 1; i <= n - 1; i++)
         {
             for (int j = 1; j <= n; j++)
             {
-                sumY_2n_1 += Module1.Gaussian_der_y(x_array[2 * j - 1], y_array[2 * i], sigma);
+                sum_inside_odd_even += Module1.Gaussian_der_y(x_array[2 * j - 1], y_array[2 * i], sigma);
             }
         }
         for (int i = 1; i <= n; i++)
         {
             for (int j = 1; j <= n - 1; j++)
             {
-                sum_inside_all_4 += Module1.Gaussian_der_y(x_array[2 * j], y_array[2 * i - 1], sigma);
+                sum_inside_even_odd += Module1.Gaussian_der_y(x_array[2 * j], y_array[2 * i - 1], sigma);
             }
         }
         for (int i = 1; i <= n - 1; i++)
         {
             for (int j = 1; j <= n - 1; j++)
             {
-                sum_inside_all_3 += Module1.Gaussian_der_y(x_array[2 * j], y_array[2 * i], sigma);
+                sum_inside_even_even += Module1.Gaussian_der_y(x_array[2 * j], y_array[2 * i], sigma);
             }
         }
-        integral = h * h / 9.0 * (Module1.Gaussian_der_y(a, c, sigma) + Module1.Gaussian_der_y(a, d, sigma) + Module1.Gaussian_der_y(b, c, sigma) + Module1.Gaussian_der_y(b, d, sigma) + 4.0 * sum5 + 2.0 * sum4 + 4.0 * sum3 + 2.0 * sum2n_2 + 4.0 * sum2n_1 + 4.0 * sumY_4 + 2.0 * sumY_3 + 2.0 * sumY_2 + 16.0 * sumY_2n_2 + 8.0 * sumY_2n_1 + 8.0 * sum_inside_all_4 + 4.0 * sum_inside_all_3);
+        integral = h * h / 9.0 * (Module1.Gaussian_der_y(a, c, sigma) + Module1.Gaussian_der_y(a, d, sigma) + Module1.Gaussian_der_y(b, c, sigma) + Module1.Gaussian_der_y(b, d, sigma) + 4.0 * sum_a_odd + 2.0 * sum_a_even + 4.0 * sum_b_odd + 2.0 * sum_b_even + 4.0 * sum_c_odd + 4.0 * sum_d_odd + 2.0 * sum_c_even + 2.0 * sum_d_even + 16.0 * sum_inside_odd_odd + 8.0 * sum_inside_odd_even + 8.0 * sum_inside_even_odd + 4.0 * sum_inside_even_even);
         Module1.DeleteArray(x_array);
         Module1.DeleteArray(y_array);
         double result = integral;
