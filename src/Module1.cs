@@ -50,38 +50,32 @@ internal partial class Module1
 
     internal static double hypot(double x, double y)
     {
-        double result = Module1._hypot(x, y);
-        return result;
+        return Module1._hypot(x, y);
     }
 
     internal static double abs(double _X)
     {
-        double result = Module1.fabs(_X);
-        return result;
+        return Module1.fabs(_X);
     }
 
     internal static double pow(double _X, int _Y)
     {
-        double result = Module1.PowInt(_X, _Y);
-        return result;
+        return Module1.PowInt(_X, _Y);
     }
 
     internal static float round(float _X)
     {
-        float result = Module1.roundf(_X);
-        return result;
+        return Module1.roundf(_X);
     }
 
     internal static byte InitialByteMin()
     {
-        byte result = 0;
-        return result;
+        return 0;
     }
 
     internal static short InitialShortMin()
     {
-        short result = 0;
-        return result;
+        return 0;
     }
 
     internal static double LoG_function(double x, double y, double sigma)
@@ -89,23 +83,20 @@ internal partial class Module1
         // Negative normalised Laplacian of Gaussian, -(1/(pi*s^4))*(1 -
         // r^2/(2s^2))*exp(-r^2/(2s^2)). At the origin with sigma=1 this is -1/pi, about -0.318,
         // and the sign flips at r^2 = 2*sigma^2.
-        double result = -(1.0 / (3.141592653589793 * Module1.pow(sigma, 4))) * (1.0 - (Module1.pow(x, 2) + Module1.pow(y, 2)) / (2.0 * Module1.pow(sigma, 2))) * Module1.exp(-(Module1.pow(x, 2) + Module1.pow(y, 2)) / (2.0 * Module1.pow(sigma, 2)));
-        return result;
+        return -(1.0 / (3.141592653589793 * Module1.pow(sigma, 4))) * (1.0 - (Module1.pow(x, 2) + Module1.pow(y, 2)) / (2.0 * Module1.pow(sigma, 2))) * Module1.exp(-(Module1.pow(x, 2) + Module1.pow(y, 2)) / (2.0 * Module1.pow(sigma, 2)));
     }
 
     internal static double Gaussian_der_x(double x, double y, double sigma)
     {
         // x-derivative of the 2D Gaussian, -x*exp(-r^2/(2s^2))/(2*pi*s^2). The function is odd in
         // x, so integrating it over a cell that is symmetric about x=0 gives zero.
-        double result = -(x * Module1.exp(-(Module1.pow(x, 2) + Module1.pow(y, 2)) / (2.0 * Module1.pow(sigma, 2)))) / (6.283185307179586 * Module1.pow(sigma, 2));
-        return result;
+        return -(x * Module1.exp(-(Module1.pow(x, 2) + Module1.pow(y, 2)) / (2.0 * Module1.pow(sigma, 2)))) / (6.283185307179586 * Module1.pow(sigma, 2));
     }
 
     internal static double Gaussian_der_y(double x, double y, double sigma)
     {
         // y-derivative of the 2D Gaussian. It is odd in y, the mirror of Gaussian_der_x.
-        double result = -(y * Module1.exp(-(Module1.pow(x, 2) + Module1.pow(y, 2)) / (2.0 * Module1.pow(sigma, 2)))) / (6.283185307179586 * Module1.pow(sigma, 2));
-        return result;
+        return -(y * Module1.exp(-(Module1.pow(x, 2) + Module1.pow(y, 2)) / (2.0 * Module1.pow(sigma, 2)))) / (6.283185307179586 * Module1.pow(sigma, 2));
     }
 
     internal unsafe static double* AllocateDoubles(int n)
@@ -223,8 +214,7 @@ internal partial class Module1
         integral = h * h / 9.0 * (Module1.LoG_function(a, c, sigma) + Module1.LoG_function(a, d, sigma) + Module1.LoG_function(b, c, sigma) + Module1.LoG_function(b, d, sigma) + 4.0 * sum_a_odd + 2.0 * sum_a_even + 4.0 * sum_b_odd + 2.0 * sum_b_even + 4.0 * sum_c_odd + 4.0 * sum_d_odd + 2.0 * sum_c_even + 2.0 * sum_d_even + 16.0 * sum_inside_odd_odd + 8.0 * sum_inside_odd_even + 8.0 * sum_inside_even_odd + 4.0 * sum_inside_even_even);
         Module1.DeleteArray(x_array);
         Module1.DeleteArray(y_array);
-        double result = integral;
-        return result;
+        return integral;
     }
 
     internal unsafe static double Simpsons_rule_for_der_x_Gaussian(double a, double b, double c, double d, int n, double sigma)
@@ -313,8 +303,7 @@ internal partial class Module1
         integral = h * h / 9.0 * (Module1.Gaussian_der_x(a, c, sigma) + Module1.Gaussian_der_x(a, d, sigma) + Module1.Gaussian_der_x(b, c, sigma) + Module1.Gaussian_der_x(b, d, sigma) + 4.0 * sum_a_odd + 2.0 * sum_a_even + 4.0 * sum_b_odd + 2.0 * sum_b_even + 4.0 * sum_c_odd + 4.0 * sum_d_odd + 2.0 * sum_c_even + 2.0 * sum_d_even + 16.0 * sum_inside_odd_odd + 8.0 * sum_inside_odd_even + 8.0 * sum_inside_even_odd + 4.0 * sum_inside_even_even);
         Module1.DeleteArray(x_array);
         Module1.DeleteArray(y_array);
-        double result = integral;
-        return result;
+        return integral;
     }
 
     internal unsafe static double Simpsons_rule_for_der_y_Gaussian(double a, double b, double c, double d, int n, double sigma)
@@ -403,8 +392,7 @@ internal partial class Module1
         integral = h * h / 9.0 * (Module1.Gaussian_der_y(a, c, sigma) + Module1.Gaussian_der_y(a, d, sigma) + Module1.Gaussian_der_y(b, c, sigma) + Module1.Gaussian_der_y(b, d, sigma) + 4.0 * sum_a_odd + 2.0 * sum_a_even + 4.0 * sum_b_odd + 2.0 * sum_b_even + 4.0 * sum_c_odd + 4.0 * sum_d_odd + 2.0 * sum_c_even + 2.0 * sum_d_even + 16.0 * sum_inside_odd_odd + 8.0 * sum_inside_odd_even + 8.0 * sum_inside_even_odd + 4.0 * sum_inside_even_even);
         Module1.DeleteArray(x_array);
         Module1.DeleteArray(y_array);
-        double result = integral;
-        return result;
+        return integral;
     }
 
     internal unsafe static Node_for_static_link_map* InitNodeForStaticLinkMap(Node_for_static_link_map* node)
@@ -659,19 +647,9 @@ internal partial class Module1
     [return: MarshalAs(UnmanagedType.U1)]
     internal unsafe static bool CompareNodes(Compare_nodes* comparer, Node* node1, Node* node2)
     {
-        int num;
         // Returns true when node1's double at offset 72 is larger. Used as a "greater" comparator,
         // this orders a heap with the smallest value at the top, as a lowest-cost search needs.
-        if (*(double*)((IntPtr)node1 + 72) > *(double*)((IntPtr)node2 + 72))
-        {
-            num = 1;
-        }
-        else
-        {
-            num = 0;
-        }
-        bool result = num != 0;
-        return result;
+        return *(double*)((IntPtr)node1 + 72) > *(double*)((IntPtr)node2 + 72);
     }
 
     internal unsafe static void ClearFirstVector(Intelligent_scissors* scissors)
@@ -693,8 +671,7 @@ internal partial class Module1
     {
         // Falls linearly from 1 at value 0. For example N=256 and value 255 give 1 - 255/510 =
         // 0.5. The parameters a and b do not enter the result.
-        double result = -((double)value / (2.0 * (N - 1.0))) + 1.0;
-        return result;
+        return -((double)value / (2.0 * (N - 1.0))) + 1.0;
     }
 
     internal unsafe static void DrawHistogram(Intelligent_scissors* scissors, short* img, Bitmap bmp)
@@ -850,15 +827,6 @@ internal partial class Module1
             }
             _X *= _X;
         }
-        double result2;
-        if (_Y >= 0)
-        {
-            result2 = result;
-        }
-        else
-        {
-            result2 = 1.0 / result;
-        }
-        return result2;
+        return _Y >= 0 ? result : 1.0 / result;
     }
 }

@@ -6,8 +6,7 @@ internal partial class Module1
     internal static double InitialDoubleMin()
     {
         // The smallest positive normal double, the start value of DrawImage's minimum.
-        double result = 2.2250738585072014E-308;
-        return result;
+        return 2.2250738585072014E-308;
     }
 
     internal unsafe static void LoadImage(Graph* graph, Bitmap bmp)
