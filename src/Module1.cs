@@ -764,27 +764,19 @@ internal partial class Module1
     [STAThread]
     internal static void Main(string[] args)
     {
-        // Kept outside the try block so the finally clause can still dispose the form.
-        MyForm mainWindow = null;
         Application.EnableVisualStyles();
         Application.SetCompatibleTextRenderingDefault(false);
-        MyForm mainWindow2 = new MyForm();
-        bool completed = false;
+        // Kept outside the try block so the finally clause can still dispose the form.
+        MyForm mainWindow = new MyForm();
         try
         {
-            mainWindow = mainWindow2;
             Application.Run(mainWindow);
-            completed = true;
         }
         finally
         {
-            // Disposes the form once if Run throws, before the exception propagates.
-            if (!completed)
-            {
-                ((IDisposable)mainWindow).Dispose();
-            }
+            // Disposes the form once, whether Run returns or throws.
+            mainWindow.Dispose();
         }
-        ((IDisposable)mainWindow).Dispose();
     }
 
     internal unsafe static void VectorClear(std.vector* vector)
