@@ -83,20 +83,20 @@ internal partial class Module1
         // Negative normalised Laplacian of Gaussian, -(1/(pi*s^4))*(1 -
         // r^2/(2s^2))*exp(-r^2/(2s^2)). At the origin with sigma=1 this is -1/pi, about -0.318,
         // and the sign flips at r^2 = 2*sigma^2.
-        return -(1.0 / (3.141592653589793 * Module1.pow(sigma, 4))) * (1.0 - (Module1.pow(x, 2) + Module1.pow(y, 2)) / (2.0 * Module1.pow(sigma, 2))) * Module1.exp(-(Module1.pow(x, 2) + Module1.pow(y, 2)) / (2.0 * Module1.pow(sigma, 2)));
+        return -(1.0 / (Math.PI * Module1.pow(sigma, 4))) * (1.0 - (Module1.pow(x, 2) + Module1.pow(y, 2)) / (2.0 * Module1.pow(sigma, 2))) * Module1.exp(-(Module1.pow(x, 2) + Module1.pow(y, 2)) / (2.0 * Module1.pow(sigma, 2)));
     }
 
     internal static double Gaussian_der_x(double x, double y, double sigma)
     {
         // x-derivative of the 2D Gaussian, -x*exp(-r^2/(2s^2))/(2*pi*s^2). The function is odd in
         // x, so integrating it over a cell that is symmetric about x=0 gives zero.
-        return -(x * Module1.exp(-(Module1.pow(x, 2) + Module1.pow(y, 2)) / (2.0 * Module1.pow(sigma, 2)))) / (6.283185307179586 * Module1.pow(sigma, 2));
+        return -(x * Module1.exp(-(Module1.pow(x, 2) + Module1.pow(y, 2)) / (2.0 * Module1.pow(sigma, 2)))) / (2.0 * Math.PI * Module1.pow(sigma, 2));
     }
 
     internal static double Gaussian_der_y(double x, double y, double sigma)
     {
         // y-derivative of the 2D Gaussian. It is odd in y, the mirror of Gaussian_der_x.
-        return -(y * Module1.exp(-(Module1.pow(x, 2) + Module1.pow(y, 2)) / (2.0 * Module1.pow(sigma, 2)))) / (6.283185307179586 * Module1.pow(sigma, 2));
+        return -(y * Module1.exp(-(Module1.pow(x, 2) + Module1.pow(y, 2)) / (2.0 * Module1.pow(sigma, 2)))) / (2.0 * Math.PI * Module1.pow(sigma, 2));
     }
 
     internal unsafe static double* AllocateDoubles(int n)
@@ -601,8 +601,8 @@ internal partial class Module1
                 // Linear stretch of [min,max] onto 0..255. A zero range (every pixel at min) is
                 // taken as 1, so the pixels draw as low. min starts at 0, so for bytes min always
                 // stays 0.
-                byte res = (byte)(((uint)img[i * width + j] - (uint)min_img) * (double)(high - low) / Math.Max(max_img - min_img, 1) + low);
-                Color colourRes = Color.FromArgb((int)res, (int)res, (int)res);
+                byte res = (byte)((img[i * width + j] - min_img) * (double)(high - low) / Math.Max(max_img - min_img, 1) + low);
+                Color colourRes = Color.FromArgb(res, res, res);
                 bmp.SetPixel(j, i, colourRes);
             }
         }
@@ -638,7 +638,7 @@ internal partial class Module1
                 // starts at 0, so negative values do lower it, while max starts at 0 and misses
                 // values that are all negative. Results above 255 make Color.FromArgb throw.
                 short res = (short)((img[i * width + j] - min_img) * (double)(high - low) / Math.Max(max_img - min_img, 1) + low);
-                Color colourRes = Color.FromArgb((int)res, (int)res, (int)res);
+                Color colourRes = Color.FromArgb(res, res, res);
                 bmp.SetPixel(j, i, colourRes);
             }
         }
@@ -671,7 +671,7 @@ internal partial class Module1
     {
         // Falls linearly from 1 at value 0. For example N=256 and value 255 give 1 - 255/510 =
         // 0.5. The parameters a and b do not enter the result.
-        return -((double)value / (2.0 * (N - 1.0))) + 1.0;
+        return -(value / (2.0 * (N - 1.0))) + 1.0;
     }
 
     internal unsafe static void DrawHistogram(Intelligent_scissors* scissors, short* img, Bitmap bmp)
@@ -683,9 +683,9 @@ internal partial class Module1
             // SetDefaults, times the double at 88, 0.1 by default). It is drawn inside a
             // 100-pixel-high strip with the baseline at row 99, so the bitmap must be at least 256
             // x 100.
-            double prob = (double)(*(short*)((IntPtr)scissors + 4336 + intensityLevel * 2)) / ((double)(*(short*)((IntPtr)scissors + 5872)) * *(double*)((IntPtr)scissors + 88));
+            double prob = *(short*)((IntPtr)scissors + 4336 + intensityLevel * 2) / (*(short*)((IntPtr)scissors + 5872) * *(double*)((IntPtr)scissors + 88));
             // Capped at the strip's height: a taller column would reach negative y.
-            int height_of_column = Math.Min((int)(prob * (double)height_of_probability_histogram), height_of_probability_histogram);
+            int height_of_column = Math.Min((int)(prob * height_of_probability_histogram), height_of_probability_histogram);
             for (int currHightColumnPixel = 0; currHightColumnPixel < height_of_column; currHightColumnPixel++)
             {
                 Color colourRes = Color.FromArgb(200, 0, 100);
