@@ -19,13 +19,13 @@ namespace skuska
         public MyForm()
         {
             InitializeComponent();
-            graph = (Graph*)Module1.NewArray(152);
-            scissors = (Intelligent_scissors*)Module1.NewArray(5888);
-            for (int i = 0; i < 152; i++)
+            graph = (Graph*)Module1.NewArray((uint)sizeof(Graph));
+            scissors = (Intelligent_scissors*)Module1.NewArray((uint)sizeof(Intelligent_scissors));
+            for (int i = 0; i < sizeof(Graph); i++)
             {
                 ((byte*)graph)[i] = 0;
             }
-            for (int i = 0; i < 5888; i++)
+            for (int i = 0; i < sizeof(Intelligent_scissors); i++)
             {
                 ((byte*)scissors)[i] = 0;
             }

@@ -125,9 +125,9 @@ internal partial class Module1
         double wG = *(double*)((IntPtr)scissors + 72);
         double wD = *(double*)((IntPtr)scissors + 80);
         double wP = *(double*)((IntPtr)scissors + 88);
-        Node* nodes = (Node*)Module1.NewArray((uint)(count * 80));
-        Node_for_static_link_map* links = (Node_for_static_link_map*)Module1.NewArray((uint)(count * 16));
-        Node_for_grad_direction* directions = (Node_for_grad_direction*)Module1.NewArray((uint)(count * 64));
+        Node* nodes = (Node*)Module1.NewArray((uint)(count * sizeof(Node)));
+        Node_for_static_link_map* links = (Node_for_static_link_map*)Module1.NewArray((uint)(count * sizeof(Node_for_static_link_map)));
+        Node_for_grad_direction* directions = (Node_for_grad_direction*)Module1.NewArray((uint)(count * sizeof(Node_for_grad_direction)));
         *(Node**)((IntPtr)graph + 76) = nodes;
         *(Node_for_static_link_map**)((IntPtr)graph + 124) = links;
         *(Node_for_grad_direction**)((IntPtr)graph + 132) = directions;

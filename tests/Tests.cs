@@ -108,7 +108,7 @@ public unsafe class FeatureTests
     [Fact]
     public void PadImageMirrorsTheEdgeRowsAndColumns()
     {
-        byte* graph = (byte*)Module1.NewArray(152);
+        byte* graph = (byte*)Module1.NewArray((uint)sizeof(Graph));
         *(int*)(graph + 28) = 3;
         *(int*)(graph + 32) = 2;
         byte* image = stackalloc byte[] { 1, 2, 3, 4, 5, 6 };
@@ -210,11 +210,11 @@ public unsafe class TracingTests
     [Fact]
     public void CompareNodesPutsTheCheaperNodeFirst()
     {
-        byte* nodes = stackalloc byte[160];
+        byte* nodes = stackalloc byte[2 * sizeof(Node)];
         *(double*)(nodes + 72) = 1.0;
-        *(double*)(nodes + 80 + 72) = 2.0;
-        Assert.True(Module1.CompareNodes(null, (Node*)(nodes + 80), (Node*)nodes));
-        Assert.False(Module1.CompareNodes(null, (Node*)nodes, (Node*)(nodes + 80)));
+        *(double*)(nodes + sizeof(Node) + 72) = 2.0;
+        Assert.True(Module1.CompareNodes(null, (Node*)(nodes + sizeof(Node)), (Node*)nodes));
+        Assert.False(Module1.CompareNodes(null, (Node*)nodes, (Node*)(nodes + sizeof(Node))));
         Assert.False(Module1.CompareNodes(null, (Node*)nodes, (Node*)nodes));
     }
 
