@@ -11,42 +11,42 @@ internal partial class Module1
     [DllImport("msvcr80d.dll", CallingConvention = CallingConvention.ThisCall, PreserveSig = true, SetLastError = true)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
-    internal unsafe static extern void OrphanAll(std._Container_base12* p0);
+    internal unsafe static extern void OrphanAll(std._Container_base12* container);
 
     [SuppressUnmanagedCodeSecurity]
     [DllImport("MSVCR80D.dll", EntryPoint = "fabs", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
-    internal static extern double fabs(double p0);
+    internal static extern double fabs(double x);
 
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [DllImport("MSVCR80D.dll", EntryPoint = "exp", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
     [SuppressUnmanagedCodeSecurity]
-    internal static extern double exp(double p0);
+    internal static extern double exp(double x);
 
     [SuppressUnmanagedCodeSecurity]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [DllImport("MSVCR80D.dll", EntryPoint = "_hypot", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
-    internal static extern double _hypot(double p0, double p1);
+    internal static extern double _hypot(double x, double y);
 
     [DllImport("MSVCR80D.dll", EntryPoint = "free", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
     [SuppressUnmanagedCodeSecurity]
     [MethodImpl(MethodImplOptions.Unmanaged)]
-    internal unsafe static extern void DeleteArray(void* p0);
+    internal unsafe static extern void DeleteArray(void* memory);
 
     [SuppressUnmanagedCodeSecurity]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [DllImport("MSVCR80D.dll", EntryPoint = "roundf", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
-    internal static extern float roundf(float p0);
+    internal static extern float roundf(float x);
 
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [DllImport("MSVCR80D.dll", EntryPoint = "pow", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
     [SuppressUnmanagedCodeSecurity]
-    internal static extern double pow(double p0, double p1);
+    internal static extern double pow(double x, double y);
 
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
     [DllImport("MSVCR80D.dll", EntryPoint = "malloc", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
-    internal unsafe static extern void* NewArray(uint p0);
+    internal unsafe static extern void* NewArray(uint size);
 
     internal static double hypot(double x, double y)
     {
