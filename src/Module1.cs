@@ -796,24 +796,24 @@ internal partial class Module1
     /// </summary>
     internal static double PowInt(double _X, int _Y)
     {
-        uint num;
+        uint exponent;
         if (_Y >= 0)
         {
-            num = (uint)_Y;
+            exponent = (uint)_Y;
         }
         else
         {
-            num = (uint)(-_Y);
+            exponent = (uint)(-_Y);
         }
         double result = 1.0;
         for (;;)
         {
-            if ((num & 1u) != 0u)
+            if ((exponent & 1u) != 0u)
             {
                 result *= _X;
             }
-            num >>= 1;
-            if (num == 0u)
+            exponent >>= 1;
+            if (exponent == 0u)
             {
                 break;
             }
