@@ -561,10 +561,9 @@ internal partial class Module1
         {
             for (int j = 0; j < width; j++)
             {
-                // Linear stretch of [min,max] onto 0..255. max starts at 0 and min at
-                // InitialDoubleMin(), so a range that lies entirely below 0 or above
-                // InitialDoubleMin() is not tracked. A zero range (every pixel 0) is taken as 1,
-                // so the pixels draw as low.
+                // Linear stretch of [min,max] onto 0..255. max starts at 0 and min at InitialDoubleMin(), so a
+                // range that lies entirely below 0 or above InitialDoubleMin() is not tracked. A zero range
+                // (every pixel 0) is taken as 1, so the pixels draw as low.
                 int res = (int)((img[i * width + j] - min_img) * ((high - low) / (max_img > min_img ? max_img - min_img : 1.0)) + low);
                 Color colourRes = Color.FromArgb(res, res, res);
                 bmp.SetPixel(j, i, colourRes);
@@ -602,7 +601,7 @@ internal partial class Module1
                 // taken as 1, so the pixels draw as low. min starts at 0, so for bytes min always
                 // stays 0.
                 byte res = (byte)((img[i * width + j] - min_img) * (double)(high - low) / Math.Max(max_img - min_img, 1) + low);
-                Color colourRes = Color.FromArgb(res, res, res);
+                Color colourRes = Color.FromArgb((int)res, (int)res, (int)res);
                 bmp.SetPixel(j, i, colourRes);
             }
         }
@@ -638,7 +637,7 @@ internal partial class Module1
                 // starts at 0, so negative values do lower it, while max starts at 0 and misses
                 // values that are all negative. Results above 255 make Color.FromArgb throw.
                 short res = (short)((img[i * width + j] - min_img) * (double)(high - low) / Math.Max(max_img - min_img, 1) + low);
-                Color colourRes = Color.FromArgb(res, res, res);
+                Color colourRes = Color.FromArgb((int)res, (int)res, (int)res);
                 bmp.SetPixel(j, i, colourRes);
             }
         }
@@ -683,7 +682,7 @@ internal partial class Module1
             // SetDefaults, times the double at 88, 0.1 by default). It is drawn inside a
             // 100-pixel-high strip with the baseline at row 99, so the bitmap must be at least 256
             // x 100.
-            double prob = *(short*)((IntPtr)scissors + 4336 + intensityLevel * 2) / (*(short*)((IntPtr)scissors + 5872) * *(double*)((IntPtr)scissors + 88));
+            double prob = (double)(*(short*)((IntPtr)scissors + 4336 + intensityLevel * 2)) / ((double)(*(short*)((IntPtr)scissors + 5872)) * *(double*)((IntPtr)scissors + 88));
             // Capped at the strip's height: a taller column would reach negative y.
             int height_of_column = Math.Min((int)(prob * height_of_probability_histogram), height_of_probability_histogram);
             for (int currHightColumnPixel = 0; currHightColumnPixel < height_of_column; currHightColumnPixel++)
